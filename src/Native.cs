@@ -110,6 +110,13 @@ static class Native
     [DllImport("dwmapi.dll")] public static extern int DwmGetWindowAttribute(IntPtr h,int attr,out RECT r,int size);
     [DllImport("dwmapi.dll")] public static extern int DwmGetWindowAttribute(IntPtr h,int attr,out int v,int size);
 
+    public const int WM_LBUTTONDOWN = 0x0201, WM_LBUTTONUP = 0x0202;
+    public const int VK_CONTROL = 0x11, VK_ESCAPE = 0x1B;
+    public const int GWL_EXSTYLE = -20, WS_EX_TOOLWINDOW = 0x80;
+    public const int DWMWA_EXTENDED_FRAME_BOUNDS = 9, DWMWA_CLOAKED = 14;
+    public const int MONITOR_DEFAULTTONEAREST = 2, ULW_ALPHA = 2;
+    public const byte AC_SRC_OVER = 0, AC_SRC_ALPHA = 1;
+
     public delegate bool EnumProc(IntPtr h, IntPtr l);
     public delegate IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam);
     public delegate void WinEventProc(IntPtr hook, uint ev, IntPtr h, int idObj, int idChild, uint thread, uint time);

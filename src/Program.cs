@@ -289,6 +289,23 @@ internal partial class SnowApp {
     float snatchTimer = 70f;
     float dinoMx = -10000f;
 
+    [STAThread]
+    static void Main(string[] args) {
+        Native.MakeDpiAware();
+        string arg = args.Length > 0 ? args[0] : "";
+        bool first;
+        using (Mutex one = new Mutex(true, "SchneeDesktop_Instanz", out first)) {
+            // A second start hands its argument to the running instance and ends.
+            if (!first) {
+                string signal = arg == "/bauen" ? "SchneeDesktop_Bauen" : arg == "/themes" ? "SchneeDesktop_Themes" : "SchneeDesktop_AnAus";
+                try { EventWaitHandle.OpenExisting(signal).Set(); } catch { }
+                return;
+            }
+            new SnowApp(arg);
+            Application.Run();
+        }
+    }
+
     public float Scale {
         get { return S; }
     }

@@ -158,7 +158,7 @@ internal partial class SnowApp
     }
 
     // Schneeflocke: sechs Strahlen mit je zwei Seitenästen
-    Bitmap MakeFlakeBitmap(int size)
+    internal static Bitmap MakeFlakeBitmap(int size)
     {
         Bitmap bmp = new Bitmap(size, size, PixelFormat.Format32bppArgb);
         // `c` is the centre and `u` is one unit of a 32-unit design grid, so the flake scales with
