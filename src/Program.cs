@@ -576,6 +576,7 @@ internal partial class SnowApp {
         };
         // WH_MOUSE_LL
         hook = Native.SetWindowsHookEx(14, hookProc, Native.GetModuleHandle(null), 0);
+        InstallWinEventHooks();
 
         bool themes = startArg == "/themes";
         // A paused start also opens the theme window, so the user sees why nothing is drawn.
