@@ -119,9 +119,9 @@ partial class SnowApp
             holoY = f.FloorY - 200f * S;
         }
         holoLeft -= dt;
-        // Drawing is skipped whenever sin(31t) is above 0.9. This hides the word for about 14% of
-        // each cycle of roughly 0.2 s, which makes it flicker.
-        if (Math.Sin(t * 31.0) > 0.9) return;
+        // Drawing is skipped once the word's time is up, and whenever sin(31t) is above 0.9. This
+        // hides the word for about 14% of each cycle of roughly 0.2 s, which makes it flicker.
+        if (holoLeft <= 0f || Math.Sin(t * 31.0) > 0.9) return;
         // Alpha fades in over the first third of a second and fades out over the last third. For
         // example, at holoLeft = 4.4 it is min(4.4, 0.1)·3 = 0.3.
         float a = Math.Min(1f, Math.Min(holoLeft, 4.5f - holoLeft) * 3f);

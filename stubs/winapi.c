@@ -7,8 +7,9 @@
  * Windows are the top-level X windows (children of the root). A Mono control's Handle is a child
  * of its top-level; where the program has passed such a handle (UpdateLayeredWindow,
  * SetWindowPos), that handle stands for its top-level in every answer. UpdateLayeredWindow draws
- * the memory DC's pixels into the window, shapes it to the pixels whose alpha is above 0 and gives
- * it an empty input shape, so the windows below stay visible and take the clicks.
+ * the memory DC's pixels into a window of its own laid over the top-level's content (Mono would
+ * paint the form's background over them), shapes the top-level to the pixels whose alpha is above
+ * 0 and gives it an empty input shape, so the windows below stay visible and take the clicks.
  *
  * The low-level mouse hook is polled: at the end of each UpdateLayeredWindow and in each
  * SetWindowPos the pointer's buttons are read, and each press or release since the last poll is
@@ -40,8 +41,9 @@ enum { MEMDC = 1, SCREENDC, DIB };
 typedef struct Obj { int kind; struct Obj *bmp; int w, h; uint32_t *bits; struct Obj *next; } Obj;
 static Obj *objs;
 
-/* A top-level that the program knows by another handle, and whether it is layered. */
-typedef struct Alias { Window top, handle; int layered; struct Alias *next; } Alias;
+/* A top-level that the program knows by another handle, and for a layered one the window of our
+   own that shows its pixels above Mono's, which Mono would paint over. */
+typedef struct Alias { Window top, handle, canvas; struct Alias *next; } Alias;
 static Alias *aliases;
 
 static Display *dpy;
@@ -186,7 +188,7 @@ int GetWindowLongW(intptr_t h, int idx)
     if (!Attributes(h, &wa)) return 0;
     Alias *a = AliasOf(TopOf((Window)h));
     if (idx == -20)   /* GWL_EXSTYLE: WS_EX_TOOLWINDOW, WS_EX_LAYERED | WS_EX_TRANSPARENT */
-        return (wa.override_redirect ? 0x80 : 0) | (a && a->layered ? 0x80000 | 0x20 : 0);
+        return (wa.override_redirect ? 0x80 : 0) | (a && a->canvas ? 0x80000 | 0x20 : 0);
     if (idx == -16)   /* GWL_STYLE: WS_CAPTION */
         return !wa.override_redirect && GetWindowTextLength(h) > 0 ? 0x00C00000 : 0;
     return 0;
@@ -380,12 +382,21 @@ BOOL UpdateLayeredWindow(intptr_t h, intptr_t dcDst, POINT *dst, SIZE *size, int
     int w = size->W < b->w ? size->W : b->w, hgt = size->H < b->h ? size->H : b->h;
     int sx = src ? src->X : 0, sy = src ? src->Y : 0;
     Alias *a = Remember(h);
-    a->layered = 1;
     XWindowAttributes wa;
     if (!XGetWindowAttributes(X(), a->top, &wa)) return 0;
     int x = dst ? dst->X : wa.x, y = dst ? dst->Y : wa.y;
     if (wa.x != x || wa.y != y || wa.width != w || wa.height != hgt)
+    {
         XMoveResizeWindow(X(), a->top, x, y, w, hgt);
+        if (a->canvas) XResizeWindow(X(), a->canvas, w, hgt);
+    }
+    if (!a->canvas)
+    {
+        XSetWindowAttributes none = { .background_pixmap = None };
+        a->canvas = XCreateWindow(X(), a->top, 0, 0, w, hgt, 0, CopyFromParent, InputOutput, CopyFromParent, CWBackPixmap, &none);
+        XShapeCombineRectangles(X(), a->canvas, ShapeInput, 0, 0, NULL, 0, ShapeSet, YXBanded);
+        XMapRaised(X(), a->canvas);
+    }
 
     /* The shape: one rectangle for each run of pixels whose alpha is above 0. */
     int cap = 1024, n = 0;
@@ -413,8 +424,8 @@ BOOL UpdateLayeredWindow(intptr_t h, intptr_t dcDst, POINT *dst, SIZE *size, int
                                (char *)(b->bits + (size_t)sy * b->w + sx), w, hgt, 32, b->w * 4);
     if (img)
     {
-        GC gc = XCreateGC(X(), (Window)h, 0, NULL);
-        XPutImage(X(), (Window)h, gc, img, 0, 0, 0, 0, w, hgt);
+        GC gc = XCreateGC(X(), a->canvas, 0, NULL);
+        XPutImage(X(), a->canvas, gc, img, 0, 0, 0, 0, w, hgt);
         XFreeGC(X(), gc);
         img->data = NULL;
         XDestroyImage(img);

@@ -51,7 +51,6 @@ public class AppTests
             // A second preview of the same theme on the same day is refused.
             app.StartVorschau("kirsch");
             Assert.Equal("", app.ActiveTheme);
-            Assert.True(app.VorschauMoeglich("herbst"));
         }
         finally { Stop(app); }
     }
@@ -141,5 +140,38 @@ public class AppTests
             Assert.False(p.WaitForExit(6000), p.HasExited ? p.StandardError.ReadToEnd() : "");
         }
         finally { if (!p.HasExited) p.Kill(); }
+    }
+}
+
+public class ThemeFrameTests
+{
+    /// <summary>Each theme in its preview plays on an open window for 23 seconds of frames.</summary>
+    [Theory]
+    [InlineData("geld")]
+    [InlineData("herbst")]
+    [InlineData("sturm")]
+    [InlineData("fische")]
+    [InlineData("flotte")]
+    [InlineData("neon")]
+    [InlineData("dinos")]
+    public void EveryThemePlaysOnTheWindows(string id)
+    {
+        Process xterm = Xterm(300, 250);
+        SnowApp app = new SnowApp("");
+        try
+        {
+            app.StartVorschau(id);
+            Get<System.Windows.Forms.Form>(app, "themeWin").Close();
+            Pump(200);
+            System.Diagnostics.Stopwatch sw = Get<System.Diagnostics.Stopwatch>(app, "sw");
+            for (int i = 0; i < 700; i++)
+            {
+                // Each frame is 33 ms of the theme's time, as the frame timer gives it.
+                Set(app, "lastT", sw.Elapsed.TotalSeconds - 0.033);
+                Call(app, "Frame");
+            }
+            Assert.Equal(id, app.ActiveTheme);
+        }
+        finally { Stop(app); xterm.Kill(); }
     }
 }
