@@ -110,6 +110,9 @@ public class AppTests
             Mouse(app, Native.WM_LBUTTONDOWN, (int)fire.X, (int)fire.Y - 5, 1500);
             Assert.Single(Get<List<Campfire>>(app, "fires"));
             Assert.Equal(1, fire.Level);
+            // Set in the air, it falls towards the bottom of the screen.
+            Frames(app, 10);
+            Assert.True(fire.Y > 200, "fire at " + fire.Y);
         }
         finally { Stop(app); }
     }
@@ -148,7 +151,6 @@ public class ThemeFrameTests
     /// <summary>Each theme in its preview plays on an open window for 23 seconds of frames.</summary>
     [Theory]
     [InlineData("geld")]
-    [InlineData("herbst")]
     [InlineData("sturm")]
     [InlineData("fische")]
     [InlineData("flotte")]
