@@ -277,7 +277,9 @@ internal partial class SnowApp
     public void SetBuilding(bool on)
     {
         if (on == building) return;
-        // Building needs visible drawing, so switching it on also ends a pause.
+        // Building needs visible drawing, so switching it on also ends a pause; a paused theme
+        // that `Erlaubt` rejects stays paused and the theme window opens instead.
+        if (on && paused && !Erlaubt(theme)) { ShowThemes(); return; }
         if (on && paused) paused = false;
         building = on;
         // -1 marks "no previous cursor position", so the first `UpdateRolling` frame only records

@@ -25,6 +25,18 @@ public class AppTests
             app.SetTheme("geld");
             Assert.Equal("", app.ActiveTheme);
             Assert.All(Lizenz.AlleThemes, id => Assert.False(app.Gekauft(id)));
+            // Nor does build mode end the pause of a locked theme; the theme window opens instead.
+            Get<Form>(app, "themeWin").Hide();
+            app.SetBuilding(true);
+            Assert.Equal("", app.ActiveTheme);
+            Assert.False(app.Building);
+            Assert.True(Get<Form>(app, "themeWin").Visible);
+            // During a preview it does end the pause.
+            app.StartVorschau("herbst");
+            Call(app, "TogglePause", false);
+            app.SetBuilding(true);
+            Assert.Equal("herbst", app.ActiveTheme);
+            Assert.True(app.Building);
         }
         finally { Stop(app); }
     }
