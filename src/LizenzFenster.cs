@@ -135,7 +135,8 @@ internal class LizenzFenster : Form
         pruefen.Location = new Point(rand + P(190f), y);
         pruefen.Click += delegate
         {
-            // Only starts the check; the refreshed list arrives later through Lizenz.Geaendert.
+            // Only starts the check; the refreshed list arrives later through Lizenz.Geaendert,
+            // which also clears this message.
             Lizenz.JetztPruefen();
             meldung.Text = "Wird geprüft …";
         };
@@ -153,10 +154,11 @@ internal class LizenzFenster : Form
         ClientSize = new Size(breite, y);
 
         // BeginInvoke queues Fuellen on the form's thread; if the window handle no longer exists,
-        // the exception is swallowed and the refresh is skipped.
+        // the exception is swallowed and the refresh is skipped. A finished "Abos jetzt prüfen"
+        // clears its message; one for a key being added waits for that key's own result.
         Action neu = () =>
         {
-            try { BeginInvoke(new MethodInvoker(Fuellen)); }
+            try { BeginInvoke(new MethodInvoker(() => { if (freischalten.Enabled && meldung.Text == "Wird geprüft …") meldung.Text = ""; Fuellen(); })); }
             catch { }
         };
         Lizenz.Geaendert += neu;

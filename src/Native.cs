@@ -50,6 +50,7 @@ static class Native
     [DllImport("user32.dll")] public static extern bool RegisterHotKey(IntPtr h,int id,int mods,int vk);
     [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int vk);
     [DllImport("user32.dll")] public static extern uint GetDoubleClickTime();
+    [DllImport("user32.dll")] public static extern bool DestroyIcon(IntPtr icon);
 
     // DPI-Awareness auf der System-Ebene (Zeitleiste ist systemweit/DPI-aware,
     // das Overlay muss ihre echten Pixelkoordinaten treffen)

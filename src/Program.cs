@@ -458,8 +458,11 @@ internal partial class SnowApp {
         SaveSettings();
         if (tray != null) {
             // The icon follows theme, the last chosen theme, even while paused; this block is
-            // skipped while tray is null.
-            tray.Icon = Icon.FromHandle(ThemeIcons.For(theme, 32).GetHicon());
+            // skipped while tray is null. The handle of the icon it replaces, made by GetHicon as
+            // well, is freed with it.
+            Icon alt = tray.Icon;
+            using (Bitmap b = ThemeIcons.For(theme, 32)) tray.Icon = Icon.FromHandle(b.GetHicon());
+            if (alt != null) { Native.DestroyIcon(alt.Handle); alt.Dispose(); }
             UpdateMenuChecks();
         }
         if (themeWin != null && !themeWin.IsDisposed) themeWin.RefreshState();

@@ -241,8 +241,8 @@ internal partial class SnowApp {
         // times S.
         float cx = surf.W * (float)(0.25 + rnd.NextDouble() * 0.5);
         float cy = S * (float)(100 + rnd.NextDouble() * 110);
-        // Both ships start 620 times S on either side of the crash point. SpawnShip already adds
-        // them to ships and sorts the list.
+        // Both ships start 620 times S on either side of the crash point. SpawnShip adds them to
+        // ships; the list is sorted again once their scale is set.
         Capital a = SpawnShip((cx - 620 * S), cy, -1);
         Capital b = SpawnShip(cx + 620 * S, cy, -1);
         a.Side = 0;
@@ -250,6 +250,7 @@ internal partial class SnowApp {
         // The scale and speed chosen at random by SpawnShip are overwritten, so both ships are the
         // same size and close at 340 times S per second.
         a.Scale = b.Scale = 0.75f;
+        ships.Sort(delegate (Capital x, Capital y) { return x.Scale.CompareTo(y.Scale); });
         // they fly toward each other
         a.Vx = 170 * S;
         b.Vx = -170 * S;

@@ -710,9 +710,9 @@ internal partial class SnowApp {
                 ice.RemoveAt(i);
                 continue;
             }
-            // The comet homes each frame on the liner's bow, 42% of the sprite width ahead of its
+            // The comet homes each frame on the liner's bow, 42% of the drawn width ahead of its
             // centre along Dir, at 470·S per second. Its trail dots drift back along the path.
-            float bowX = target.X + target.Dir * shipSpr[target.V, 0].Width * 0.42f;
+            float bowX = target.X + target.Dir * shipSpr[target.V, 0].Width * target.Scale * 0.42f;
             float dx = bowX - comet.X;
             float dy = target.Y - comet.Y;
             float dist = Math.Max(1f, (float)Math.Sqrt(dx * dx + dy * dy));

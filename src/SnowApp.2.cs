@@ -332,11 +332,11 @@ partial class SnowApp {
                     }
                     x += 4 * S;
                 }
-                if (f.S.Snowman && !f.Taskbar) {
+                if (snowmen && f.S.Snowman && curT > f.S.PopStart && !f.Taskbar) {
                     float sx = cg.R.Left + cg.R.Width * f.S.SnowmanFrac;
                     if (sx >= mr.Left && sx <= mr.Right) {
-                        // A knocked-off snowman bursts into 16 chunks and comes back 45 s later
-                        // through the respawn check in DrawCap.
+                        // Only a snowman that is drawn can be knocked off. It bursts into 16 chunks
+                        // and comes back 45 s later through the respawn check in DrawCap.
                         f.S.Snowman = false; f.S.RespawnAt = curT + 45;
                         float ty = CapTopAt(f, cg, sx);
                         for (int k = 0; k < 16; k++)

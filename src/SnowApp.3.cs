@@ -290,7 +290,7 @@ partial class SnowApp {
     // A 90° gradient runs from transparent at the top to alpha 75 at the bottom; the brush
     // rectangle is 1 px larger on each side than the filled area.
     using (var fb=new LinearGradientBrush(new RectangleF(area.X,area.Y-1,area.Width,area.Height+2),
-        Color.FromArgb(0,255,VorschauSekunden,30),Color.FromArgb(75,255,VorschauSekunden,30),90f)) g.FillRectangle(fb,area);
+        Color.FromArgb(0,255,120,30),Color.FromArgb(75,255,120,30),90f)) g.FillRectangle(fb,area);
     // Glut auf der Oberkante im entzündeten Bereich
     RectangleF gl=new RectangleF(x0,r.Top,x1-x0,9*S);
     using (var gb=new LinearGradientBrush(new RectangleF(gl.X,gl.Y-1,gl.Width,gl.Height+2),

@@ -34,7 +34,7 @@ internal partial class SnowApp
                 // keeps neighbouring fires from pulsing in step.
                 float gf = 0.85f + 0.15f * (float)Math.Sin(lt * 9f + c.Phase);
                 glow.CenterColor = Color.FromArgb((int)(110 * gf), 255, 150, 50);
-                glow.SurroundColors = new[] { Color.FromArgb(0, 255, VorschauSekunden, 30) };
+                glow.SurroundColors = new[] { Color.FromArgb(0, 255, 120, 30) };
                 g.FillPath(glow, path0);
             }
         }
@@ -44,7 +44,7 @@ internal partial class SnowApp
             for (int i = -2; i <= 2; i++)
                 g.FillEllipse(i % 2 == 0 ? s1 : s2, cx + i * 5.5f * K - 3.5f * K, cy - 3.5f * K, 7 * K, 4.5f * K);
         // gekreuzte Holzscheite
-        using (Pen lo = new Pen(Color.FromArgb(255, VorschauSekunden, 70, 35), 4.2f * K),
+        using (Pen lo = new Pen(Color.FromArgb(255, 120, 70, 35), 4.2f * K),
                    dk = new Pen(Color.FromArgb(255, 80, 45, 22), 4.2f * K))
         {
             // Round caps are set before drawing so the log ends look rounded. The dark log is
@@ -380,7 +380,8 @@ internal partial class SnowApp
         fallTime = (float)t; zIndex.Clear();
         // Zielanzahl nach Intensität und Bildschirmfläche
         int target = (int)(FallCounts[intensity] * (theme == "kirsch" ? 1.6 : 1.0) * ((double)surf.W * surf.H / (1920.0 * 1080.0)));
-        while (falling.Count < target) falling.Add(NewFallItem(falling.Count == 0 && landed.Count == 0));
+        bool spread = falling.Count == 0 && landed.Count == 0;
+        while (falling.Count < target) falling.Add(NewFallItem(spread));
         // Simulation runs in full before any drawing, so everything drawn below shows this frame's
         // positions.
         UpdateWind(dt);

@@ -171,7 +171,7 @@ internal partial class SnowApp
         // never reaches zero during a turn; a Facing of exactly 0 counts as positive.
         float fac = Math.Abs(f.Facing) < 0.15f ? (f.Facing < 0 ? -0.15f : 0.15f) : f.Facing;
         g.ScaleTransform(fac * f.Size, f.Size);
-        g.RotateTransform(targetDeg * Math.Sign(fac));
+        g.RotateTransform(targetDeg);
 
         Color body, dark, fin, stripe;
         // halfH is half the body height in local units; type 2 raises it to 12 and the default
@@ -261,6 +261,7 @@ internal partial class SnowApp
                         g.FillRectangle(r, -13f, 1f, 18f, halfH);
                 }
                 g.Clip = oldClip;
+                oldClip.Dispose();
             }
         }
         // Brustflosse (seitlich, Wackeln)

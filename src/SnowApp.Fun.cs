@@ -489,12 +489,13 @@ internal partial class SnowApp { // geld/physics
         if (!fsRect.IsEmpty && fsRect.Contains(cp)) return;
         float sp = (float)Math.Sqrt(mvx * mvx + mvy * mvy);
         if (sp > 20000f * S) return; // Teleport
+        if (sp < 250f * S) return; // ruhende oder langsame Maus lässt die Haufen liegen
         for (int i = piles.Count - 1; i >= 0; i--) {
             var p = piles[i];
             if (!p.Resting) continue;
             float k = PileK(p);
             if (pileMx < p.X - 22 * k || pileMx > p.X + 22 * k || cp.Y - virt.Y < p.Y - 34 * k || cp.Y - virt.Y > p.Y + 6 * k) continue;
-            // Even at zero speed, 2 items are shed per call; 1000 px/s at S=1 sheds 6, and the
+            // Below 250 px/s at S=1 nothing is shed; 250 px/s sheds 3, 1000 px/s sheds 6, and the
             // most is 12.
             int n = 2 + (int)Math.Min(10, sp / (250f * S));
             // Items are pushed to the side of the pile away from the cursor.

@@ -80,7 +80,13 @@ internal class ThemeWindow : Form
         // Fonts use GraphicsUnit.Pixel times S, so text grows by the same factor as the P-scaled
         // layout.
         Font = new Font("Segoe UI", 10f * S, GraphicsUnit.Pixel);
-        Icon = Icon.FromHandle(ThemeIcons.Grid(32).GetHicon());
+        // The form keeps a copy of the icon, so the handle from GetHicon is freed at once.
+        using (Bitmap grid = ThemeIcons.Grid(32))
+        {
+            IntPtr symbol = grid.GetHicon();
+            Icon = (Icon)Icon.FromHandle(symbol).Clone();
+            Native.DestroyIcon(symbol);
+        }
 
         int pad = P(24);
         int w = P(1136);

@@ -21,6 +21,7 @@
 #include <X11/Xutil.h>
 #include <X11/keysym.h>
 #include <X11/extensions/shape.h>
+#include <dlfcn.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -433,6 +434,19 @@ BOOL UpdateLayeredWindow(intptr_t h, intptr_t dcDst, POINT *dst, SIZE *size, int
     XFlush(X());
     PollMouse();
     return 1;
+}
+
+/* ---- icons ---- */
+
+/* Under Mono, Bitmap.GetHicon hands out a copy of the bitmap made by libgdiplus, which Mono has
+   already loaded; destroying the icon frees that copy. */
+BOOL DestroyIcon(intptr_t icon)
+{
+    void *gdiplus = dlopen("libgdiplus.so.0", RTLD_LAZY | RTLD_NOLOAD);
+    int (*dispose)(void *) = gdiplus ? (int (*)(void *))dlsym(gdiplus, "GdipDisposeImage") : NULL;
+    BOOL ok = dispose && dispose((void *)icon) == 0;
+    if (gdiplus) dlclose(gdiplus);
+    return ok;
 }
 
 /* ---- process ---- */

@@ -37,6 +37,21 @@ public class AppTests
             app.SetBuilding(true);
             Assert.Equal("herbst", app.ActiveTheme);
             Assert.True(app.Building);
+            // There a click sets a leaf pile, which falls and rests once build mode is left. A
+            // cursor resting on it leaves it whole; a sweep across it scatters leaves.
+            Mouse(app, Native.WM_LBUTTONDOWN, 600, 300, 2000);
+            Mouse(app, Native.WM_LBUTTONUP, 600, 300, 2050);
+            Pile pile = Assert.Single(Get<List<Pile>>(app, "piles"));
+            app.SetBuilding(false);
+            for (int i = 0; i < 100 && !pile.Resting; i++) Frames(app, 1);
+            Cursor.Position = new Point(585, (int)pile.Y - 10);
+            Frames(app, 1);
+            float left = pile.Left;
+            Frames(app, 10);
+            Assert.Equal(left, pile.Left);
+            Cursor.Position = new Point(615, (int)pile.Y - 10);
+            Frames(app, 1);
+            Assert.True(pile.Left < left, "pile left: " + pile.Left);
         }
         finally { Stop(app); }
     }
@@ -160,15 +175,37 @@ public class AppTests
 
 public class ThemeFrameTests
 {
-    /// <summary>Each theme in its preview plays on an open window for 23 seconds of frames.</summary>
     [Theory]
     [InlineData("geld")]
     [InlineData("sturm")]
-    [InlineData("fische")]
     [InlineData("flotte")]
     [InlineData("neon")]
     [InlineData("dinos")]
     public void EveryThemePlaysOnTheWindows(string id)
+    {
+        Play(id, delegate { });
+    }
+
+    [Fact]
+    public void TheAquariumPlaysAndAFishTiltsItsNoseTheWayItSwims()
+    {
+        Play("fische", delegate (SnowApp app)
+        {
+            using (Bitmap b = new Bitmap(200, 200))
+            using (Graphics g = Graphics.FromImage(b))
+            {
+                // Facing left and swimming down, it tilts its nose down: the dark pupil of its
+                // eye, near the nose, lies below its middle.
+                Call(app, "DrawFish", g, new Fish { X = 100, Y = 100, Vx = -60, Vy = 120, Facing = -1, Size = 3, Type = 2 }, 255);
+                var pupil = Enumerable.Range(0, 200 * 200).Where(i => b.GetPixel(i % 200, i / 200).A > 200 && b.GetPixel(i % 200, i / 200).R < 60).ToList();
+                Assert.NotEmpty(pupil);
+                Assert.All(pupil, i => Assert.True(i / 200 > 100 && i % 200 < 100, "pupil at " + i % 200 + "," + i / 200));
+            }
+        });
+    }
+
+    /// <summary>A theme in its preview plays on an open window for 23 seconds of frames.</summary>
+    static void Play(string id, Action<SnowApp> then)
     {
         Process xterm = Xterm(300, 250);
         SnowApp app = new SnowApp("");
@@ -185,6 +222,7 @@ public class ThemeFrameTests
                 Call(app, "Frame");
             }
             Assert.Equal(id, app.ActiveTheme);
+            then(app);
         }
         finally { Stop(app); xterm.Kill(); }
     }
