@@ -285,8 +285,7 @@ internal partial class SnowApp
     // Eigenständige Animationen für Minimieren/Maximieren/Schließen/Öffnen von
     // Anwendungsfenstern.
 
-    const int GWL_EXSTYLE2 = -20;
-    const int WS_EX_TOOLWINDOW2 = 0x80, WS_EX_TRANSPARENT2 = 0x20;
+    const int WS_EX_TRANSPARENT = 0x20;
     const uint EVENT_SYSTEM_MINIMIZESTART = 0x0016, EVENT_SYSTEM_MINIMIZEEND = 0x0017;
     const uint EVENT_OBJECT_SHOW = 0x8002, EVENT_OBJECT_HIDE = 0x8003;
     const uint WINEVENT_OUTOFCONTEXT = 0x0000, WINEVENT_SKIPOWNPROCESS = 0x0002;
@@ -389,8 +388,8 @@ internal partial class SnowApp
     {
         if (!Native.IsWindowVisible(h) || Native.IsIconic(h)) return false;
         if (Native.GetAncestor(h, GA_ROOT) != h) return false;   // nur eigenständige Fenster
-        int ex = Native.GetWindowLong(h, GWL_EXSTYLE2);
-        if ((ex & WS_EX_TOOLWINDOW2) != 0 || (ex & WS_EX_TRANSPARENT2) != 0) return false;
+        int ex = Native.GetWindowLong(h, Native.GWL_EXSTYLE);
+        if ((ex & Native.WS_EX_TOOLWINDOW) != 0 || (ex & WS_EX_TRANSPARENT) != 0) return false;
         if (Native.GetWindowTextLength(h) == 0) return false;    // ohne Titel: Popups/Eingabeaufforderungen, keine App-Fenster
         string cls = ClassName(h);
         if (cls == "Progman" || cls == "WorkerW" || cls == "Shell_TrayWnd" || cls == "Shell_SecondaryTrayWnd")

@@ -27,7 +27,7 @@ internal partial class SnowApp
         float r = 34f * K;
         using (GraphicsPath path0 = new GraphicsPath())
         {
-            path0.AddEllipse(cx - r, cy - DinoLegLen * K - r, r * 2, r * 2);
+            path0.AddEllipse(cx - r, cy - 14 * K - r, r * 2, r * 2);
             using (PathGradientBrush glow = new PathGradientBrush(path0))
             {
                 // The glow alpha pulses between 93 and 110 (110 × 0.85 to 1.0). The per-fire Phase
@@ -154,7 +154,7 @@ internal partial class SnowApp
         using (GraphicsPath tip = new GraphicsPath(FillMode.Winding))
         {
             // The tip's height flickers between 0.7 and 1.0 of 16·S, and it sways ±2·S sideways.
-            AddTongue(tip, mx + DinoLegLen * S, my + 24 * S, 9 * S, 16 * S * (0.85f + 0.15f * (float)Math.Sin(t * 9)), (float)Math.Sin(t * 3) * 2 * S);
+            AddTongue(tip, mx + 14f * S, my + 24 * S, 9 * S, 16 * S * (0.85f + 0.15f * (float)Math.Sin(t * 9)), (float)Math.Sin(t * 3) * 2 * S);
             using (SolidBrush tb = new SolidBrush(Color.FromArgb(220, 255, 130, 30))) g.FillPath(tb, tip);
         }
         // Anleitungstext am Bildschirmrand, auf dem gerade gebaut wird
@@ -291,7 +291,7 @@ internal partial class SnowApp
             }
             using (Pen v = new Pen(Color.FromArgb(150, 90, 40, 15), Math.Max(0.8f, 1f * u)))
             {
-                g.DrawLine(v, 0, DinoLegLen * u, 0, -11 * u);
+                g.DrawLine(v, 0, 14 * u, 0, -11 * u);
                 g.DrawLine(v, 0, 2 * u, 8 * u, -6 * u); g.DrawLine(v, 0, 2 * u, -8 * u, -6 * u);
                 g.DrawLine(v, 0, 7 * u, 7 * u, 4 * u); g.DrawLine(v, 0, 7 * u, -7 * u, 4 * u);
             }

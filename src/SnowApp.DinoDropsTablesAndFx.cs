@@ -74,7 +74,7 @@ internal partial class SnowApp
                     // Kind and Scale are copied from the drop so the landed dino matches the
                     // sprite drawn while falling; the negative JumpV starts it moving upward.
                     nd.Kind = d.Kind; nd.Scale = d.Scale; nd.JumpV = -200f * S; nd.JumpY = -1f;
-                    if (nd.Kind == 6) nd.Tame = true;   // abgeworfener Drachen ist von Anfang an zahm
+                    if (nd.Kind == FireDino) nd.Tame = true;   // abgeworfener Drachen ist von Anfang an zahm
                     Heart hh = new Heart(); hh.X = d.X; hh.Y = landTop - 30f * S; hh.Life = 1.3f; hearts.Add(hh);
                 }
                 // The puff is added for eggs, for dinos, and when the dino limit blocks spawning.
@@ -130,7 +130,7 @@ internal partial class SnowApp
     private void SpawnLavaEgg(float cx, float by, float vw)
     {
         int n = 0;
-        foreach (Dino d in dinos) if (d.Kind == 6) n++;
+        foreach (Dino d in dinos) if (d.Kind == FireDino) n++;
         foreach (Egg e in eggs) if (e.Lava) n++;
         // Hatched kind-6 dinos and pending lava eggs count together; for example, 2 dinos and 1
         // egg reach 3, so nothing is added.

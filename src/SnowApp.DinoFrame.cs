@@ -47,12 +47,12 @@ partial class SnowApp {
         using (var bill = new SolidBrush(Color.FromArgb(215, 85, 55)))
             g.FillPolygon(bill, new[] { new PointF(20 * s, -13 * s), new PointF(15 * s, -24 * s),
                 new PointF(27 * s, -14.5f * s) });
-        using (var crest = new Pen(Color.FromArgb(VorschauSekunden, 90, 70, 55), Math.Max(1f, 0.6f * s)))
+        using (var crest = new Pen(Color.FromArgb(120, 90, 70, 55), Math.Max(1f, 0.6f * s)))
             g.DrawLine(crest, 28 * s, -10.5f * s, 52 * s, -7.6f * s);
         using (var eyeB = new SolidBrush(Color.Black))
             g.FillEllipse(eyeB, 23.5f * s, -12.6f * s, 2.2f * s, 2.2f * s);
         using (var wing2 = new SolidBrush(Color.FromArgb(190, 150, 115)))
-        using (var flight = new Pen(Color.FromArgb(VorschauSekunden, 110, 80, 60), Math.Max(1f, 0.8f * s))) {
+        using (var flight = new Pen(Color.FromArgb(120, 110, 80, 60), Math.Max(1f, 0.8f * s))) {
             g.FillPolygon(wing2, new[] { new PointF(8 * s, -1 * s), new PointF(-10 * s, -14 * s - wing),
                 new PointF(-50 * s, -9 * s - wing * 1.4f), new PointF(-32 * s, 1 * s), new PointF(-6 * s, 3 * s) });
             g.DrawLines(flight, new[] { new PointF(8 * s, -1 * s), new PointF(-10 * s, -14 * s - wing),
@@ -69,14 +69,14 @@ partial class SnowApp {
         // the bitmap is owned by the caller.
         var b = DinoCanvas(74, 38, out g);
         using (var body = new LinearGradientBrush(new RectangleF(0, 0, b.Width, b.Height),
-            Color.FromArgb(190, 150, 175), Color.FromArgb(VorschauSekunden, 85, 110), 90f))
+            Color.FromArgb(190, 150, 175), Color.FromArgb(120, 85, 110), 90f))
         using (var pen = new Pen(Color.FromArgb(75, 50, 70), Math.Max(1f, sc))) {
             // Three Bezier segments (back, belly, tail underside) meet end to start, and
             // CloseFigure joins the last point back to the first.
             using (var gp = new GraphicsPath()) {
-                gp.AddBezier(1 * sc, HoleLife * sc, 18 * sc, 12 * sc, 28 * sc, 11 * sc, 40 * sc, HoleLife * sc);
-                gp.AddBezier(40 * sc, HoleLife * sc, 52 * sc, 15 * sc, 50 * sc, 31 * sc, 38 * sc, 32 * sc);
-                gp.AddBezier(38 * sc, 32 * sc, 26 * sc, 32 * sc, DinoLegLen * sc, 22 * sc, 1 * sc, HoleLife * sc);
+                gp.AddBezier(1 * sc, 13 * sc, 18 * sc, 12 * sc, 28 * sc, 11 * sc, 40 * sc, 13 * sc);
+                gp.AddBezier(40 * sc, 13 * sc, 52 * sc, 15 * sc, 50 * sc, 31 * sc, 38 * sc, 32 * sc);
+                gp.AddBezier(38 * sc, 32 * sc, 26 * sc, 32 * sc, 14 * sc, 22 * sc, 1 * sc, 13 * sc);
                 gp.CloseFigure();
                 g.FillPath(body, gp); g.DrawPath(pen, gp);
             }
@@ -89,11 +89,11 @@ partial class SnowApp {
             }
             using (var feather = new Pen(Color.FromArgb(95, 62, 90), 2f * sc))
                 for (int i = 0; i < 4; i++)
-                    g.DrawLine(feather, (18 + i * 7) * sc, HoleLife * sc, (21 + i * 7) * sc, 22 * sc);
+                    g.DrawLine(feather, (18 + i * 7) * sc, 13 * sc, (21 + i * 7) * sc, 22 * sc);
             using (var teeth = new SolidBrush(Color.White))
                 for (int i = 0; i < 4; i++)
-                    g.FillPolygon(teeth, new[] { new PointF((60 + i * 3) * sc, HoleLife * sc),
-                        new PointF((62.5f + i * 3) * sc, HoleLife * sc), new PointF((61 + i * 3) * sc, 16 * sc) });
+                    g.FillPolygon(teeth, new[] { new PointF((60 + i * 3) * sc, 13 * sc),
+                        new PointF((62.5f + i * 3) * sc, 13f * sc), new PointF((61 + i * 3) * sc, 16 * sc) });
             // Drawn after the head so the eye stays on top.
             Eye(g, 58, 7, 2.6f);
         }
@@ -110,8 +110,8 @@ partial class SnowApp {
             // Tail and club come first so the body and head drawn later cover where they join.
             using (var club = new Pen(Color.FromArgb(110, 122, 95), 6f * sc))
                 g.DrawLine(club, 22 * sc, 30 * sc, 7 * sc, 28 * sc);
-            g.FillEllipse(body, 0, 22 * sc, 15 * sc, HoleLife * sc);
-            g.DrawEllipse(pen, 0, 22 * sc, 15 * sc, HoleLife * sc);
+            g.FillEllipse(body, 0, 22 * sc, 15 * sc, 13 * sc);
+            g.DrawEllipse(pen, 0, 22 * sc, 15 * sc, 13 * sc);
             using (var gp = new GraphicsPath()) {
                 gp.AddBezier(16 * sc, 38 * sc, 24 * sc, 6 * sc, 66 * sc, 4 * sc, 82 * sc, 28 * sc);
                 gp.AddBezier(82 * sc, 28 * sc, 70 * sc, 45 * sc, 28 * sc, 45 * sc, 16 * sc, 38 * sc);
@@ -125,7 +125,7 @@ partial class SnowApp {
         using (var scute = new SolidBrush(Color.FromArgb(205, 195, 150))) {
             // Spot coordinates are in unscaled units; each becomes a triangle 10 wide and 9 tall
             // around its point once multiplied by sc.
-            var spots = new[] { new PointF(28, 20), new PointF(40, DinoLegLen), new PointF(52, HoleLife), new PointF(64, 17),
+            var spots = new[] { new PointF(28, 20), new PointF(40, 14), new PointF(52, 13), new PointF(64, 17),
                 new PointF(34, 30), new PointF(47, 26), new PointF(60, 28) };
             foreach (var p in spots)
                 g.FillPolygon(scute, new[] { new PointF((p.X - 5) * sc, (p.Y + 4) * sc),

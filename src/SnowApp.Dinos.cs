@@ -232,7 +232,7 @@ internal partial class SnowApp
             }
             // Kind 6 starts a 1.1 s blast with chance dt*0.12 per frame, about once every 8 s
             // while awake.
-            if (d.Kind == 6)
+            if (d.Kind == FireDino)
             {
                 // Feuer-Dino: gelegentlich ein kurzer Flammenstoß aus dem Maul
                 if (d.FireT <= 0 && !d.Sleeping && rnd.NextDouble() < dt * 0.12) d.FireT = 1.1f;

@@ -155,8 +155,7 @@ partial class SnowApp {
         if (!Native.IsWindowVisible(h) || Native.IsIconic(h)) return true;
         int cloaked; if (Native.DwmGetWindowAttribute(h, Native.DWMWA_CLOAKED, out cloaked, 4) == 0 && cloaked != 0) return true;
         int ex = Native.GetWindowLong(h, Native.GWL_EXSTYLE);
-        // WS_EX_TRANSPARENT
-        if ((ex & 0x20) != 0) return true;
+        if ((ex & WS_EX_TRANSPARENT) != 0) return true;
         int tlen = Native.GetWindowTextLength(h);
         // WS_EX_LAYERED ohne Titel
         if ((ex & 0x80000) != 0 && tlen == 0) return true;

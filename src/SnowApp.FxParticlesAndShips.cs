@@ -73,12 +73,12 @@ internal partial class SnowApp {
 
     /// <summary>
     /// Shoots theme particles outward from random points on the rectangle's outline. The count is
-    /// the smaller of 160 (strong) or 110 and perim/(DinoLegLen*S), so small rectangles get fewer
+    /// the smaller of 160 (strong) or 110 and perim/(14*S), so small rectangles get fewer
     /// particles.
     /// </summary>
     void EdgeBurst(Rectangle r, bool strong) {
         string th = ActiveTheme; float perim = 2*(r.Width+r.Height);
-        int n = (int)Math.Min(strong ? 160 : 110, perim/(DinoLegLen*S));
+        int n = (int)Math.Min(strong ? 160 : 110, perim/(14*S));
         for (int k=0;k<n;k++) {
             // d walks the outline clockwise: top edge left to right, right edge downward, bottom
             // edge right to left, left edge upward. Each edge has its own outward normal. Example:
@@ -145,7 +145,7 @@ internal partial class SnowApp {
             float f=p.Life/p.MaxLife; int a=(int)(255*Math.Min(1,f*2.5f));
             // Kind 0 multiplies the fade by its colour's own alpha, so a 127 fade on alpha 220
             // gives 109. Kind 4 picks one of 16 fire brushes by age: f 1 gives index 0, f 0.5
-            // gives 8, clamped at 15. The star's arm length pulses with sin(Life·DinoLegLen).
+            // gives 8, clamped at 15. The star's arm length pulses with sin(14·Life).
             if (p.Kind==0) { fxBrush.Color=Color.FromArgb(a*p.C.A/255,p.C); g.FillEllipse(fxBrush,p.X-p.Size,p.Y-p.Size,p.Size*2,p.Size*2); }
             else if (p.Kind==1) { fxBrush.Color=Color.FromArgb(a,255,255,255); g.FillEllipse(fxBrush,p.X-p.Size,p.Y-p.Size,p.Size*2,p.Size*2); }
             else if (p.Kind==2) {
@@ -159,7 +159,7 @@ internal partial class SnowApp {
             }
             else if (p.Kind==3) { fxPen.Color=Color.FromArgb(a*2/3,210,240,255); fxPen.Width=Math.Max(1,0.9f*S); g.DrawEllipse(fxPen,p.X-p.Size,p.Y-p.Size,p.Size*2,p.Size*2); fxBrush.Color=Color.FromArgb(a/6,200,235,255); g.FillEllipse(fxBrush,p.X-p.Size,p.Y-p.Size,p.Size*2,p.Size*2); }
             else if (p.Kind==4) { int idx=Math.Min(15,(int)((1-f)*16)); g.FillEllipse(fireBrushes[idx],p.X-p.Size,p.Y-p.Size,p.Size*2,p.Size*2); }
-            else { float len=p.Size*(0.6f+0.4f*(float)Math.Abs(Math.Sin(p.Life*DinoLegLen))); fxBrush.Color=Color.FromArgb(a,p.C); PointF[] star={new PointF(p.X,p.Y-len),new PointF(p.X+len*0.25f,p.Y-len*0.25f),new PointF(p.X+len,p.Y),new PointF(p.X+len*0.25f,p.Y+len*0.25f),new PointF(p.X,p.Y+len),new PointF(p.X-len*0.25f,p.Y+len*0.25f),new PointF(p.X-len,p.Y),new PointF(p.X-len*0.25f,p.Y-len*0.25f)}; g.FillPolygon(fxBrush,star); }
+            else { float len=p.Size*(0.6f+0.4f*(float)Math.Abs(Math.Sin(p.Life*14f))); fxBrush.Color=Color.FromArgb(a,p.C); PointF[] star={new PointF(p.X,p.Y-len),new PointF(p.X+len*0.25f,p.Y-len*0.25f),new PointF(p.X+len,p.Y),new PointF(p.X+len*0.25f,p.Y+len*0.25f),new PointF(p.X,p.Y+len),new PointF(p.X-len*0.25f,p.Y+len*0.25f),new PointF(p.X-len,p.Y),new PointF(p.X-len*0.25f,p.Y-len*0.25f)}; g.FillPolygon(fxBrush,star); }
         }
     }
 
@@ -320,14 +320,14 @@ internal partial class SnowApp {
                 if (v>=4) { DrawGenHull(g,v,s,ch2,hull,hullS,pen,r); }
 
                 else if (v == 0) {                          // langes Deck mit Ring
-                    HullRect(g, 50*s, ch2-7*s, 205*s, DinoLegLen*s, 5*s, hull, hullS, pen);
-                    Pen tr = new Pen(Color.FromArgb(VorschauSekunden,130,148),7*s); using (tr){ g.DrawEllipse(tr, 124*s, ch2-35*s, 36*s, 70*s); }
+                    HullRect(g, 50*s, ch2-7*s, 205*s, 14*s, 5*s, hull, hullS, pen);
+                    Pen tr = new Pen(Color.FromArgb(120,130,148),7*s); using (tr){ g.DrawEllipse(tr, 124*s, ch2-35*s, 36*s, 70*s); }
                     Pen led = new Pen(Color.FromArgb(190,200,214),1.5f*s); using (led){ g.DrawEllipse(led, 124*s, ch2-35*s, 36*s, 70*s); }
                     Pen line = new Pen(hullS,2.5f*s); using (line){ g.DrawLine(line, 142*s, ch2-34*s, 142*s, ch2+34*s); }
-                    HullRect(g, 245*s, ch2-HoleLife*s, 46*s, 26*s, 12*s, hull, hullS, pen);
+                    HullRect(g, 245*s, ch2-13*s, 46*s, 26*s, 12*s, hull, hullS, pen);
                 } else if (v == 1) {                        // Frachter: flaches Deck mit Containern
                     HullRect(g, 50*s, ch2-4*s, 220*s, 8*s, 2*s, edge, hullDark, pen);
-                    Color[] cont = new Color[]{Color.FromArgb(160,90,60),Color.FromArgb(70,130,130),Color.FromArgb(170,145,80),Color.FromArgb(VorschauSekunden,95,150)};
+                    Color[] cont = new Color[]{Color.FromArgb(160,90,60),Color.FromArgb(70,130,130),Color.FromArgb(170,145,80),Color.FromArgb(120,95,150)};
                     // Six container columns 29·S apart, one container above and one below the
                     // deck. Each gets a random colour and a half-brightness shade.
                     for (int i=0;i<6;i++) { Color c=cont[r.Next(cont.Length)]; Color d=Color.FromArgb(c.R/2,c.G/2,c.B/2);
@@ -336,25 +336,25 @@ internal partial class SnowApp {
                     HullRect(g, 252*s, ch2-16*s, 40*s, 32*s, 7*s, hull, hullS, pen);   // Kommandobrueckenbuchse
                 } else if (v == 3) {                        // Trainer: langes Deck mit Startrampe
                     // zwei Deckshaelften um einen durchgehenden Schlitz
-                    HullRect(g, 48*s, ch2-19*s, 226*s, HoleLife*s, 6.5f*s, hull, hullS, pen);
-                    HullRect(g, 48*s, ch2+6*s, 226*s, HoleLife*s, 6.5f*s, hull, hullS, pen);
+                    HullRect(g, 48*s, ch2-19*s, 226*s, 13f*s, 6.5f*s, hull, hullS, pen);
+                    HullRect(g, 48*s, ch2+6*s, 226*s, 13f*s, 6.5f*s, hull, hullS, pen);
                     using (Pen st=new Pen(hullS,3*s)) { for(int i=0;i<4;i++) g.DrawLine(st,(86+i*48)*s,ch2-8*s,(86+i*48)*s,ch2+8*s); }
                     using (LinearGradientBrush lg=new LinearGradientBrush(new RectangleF(70*s,ch2-3*s,180*s,6*s),Color.FromArgb(40,40,220,255),Color.FromArgb(255,190,250,255),0f)) { g.FillRectangle(lg,70*s,ch2-2.5f*s,180*s,5*s); }
                 } else {                                    // Kreuzer: schnittige Silhouette
                     using (GraphicsPath p = new GraphicsPath()) {
-                        p.AddBezier(50*s, ch2-DinoLegLen*s, 110*s, ch2-34*s, 220*s, ch2-28*s, 292*s, ch2);
-                        p.AddBezier(292*s, ch2, 220*s, ch2+28*s, 110*s, ch2+34*s, 50*s, ch2+DinoLegLen*s);
+                        p.AddBezier(50*s, ch2-14*s, 110*s, ch2-34*s, 220*s, ch2-28*s, 292*s, ch2);
+                        p.AddBezier(292*s, ch2, 220*s, ch2+28*s, 110*s, ch2+34*s, 50*s, ch2+14*s);
                         p.CloseFigure();
                         FillHull(g, p, new RectangleF(50*s, ch2-34*s, 242*s, 68*s), hull, hullS, pen);
                     }
                     using (SolidBrush cp = new SolidBrush(Color.FromArgb(235,95,190,225))) g.FillPie(cp, 150*s, ch2-40*s, 44*s, 34*s, 180, 180);
-                    using (Pen ridge = new Pen(Color.FromArgb(VorschauSekunden,hullDark), 1.2f*s)) {
+                    using (Pen ridge = new Pen(Color.FromArgb(120,hullDark), 1.2f*s)) {
                         for (int i=0;i<5;i++) g.DrawLine(ridge, (90+i*36)*s, ch2-20*s, (90+i*36)*s, ch2+20*s);
                     }
                 }
 
                 // --- Triebwerkslinien und Fensterlichter ---
-                float[] nozY = v>=4 ? new float[0] : (v==3 ? new float[]{-13,HoleLife} : (v==2 ? new float[]{-13,HoleLife} : new float[]{ v==1 ? -2 : -3 }));
+                float[] nozY = v>=4 ? new float[0] : (v==3 ? new float[]{-13,13} : (v==2 ? new float[]{-13,13} : new float[]{ v==1 ? -2 : -3 }));
                 // Designs 4 and up get no nozzle lines. Designs 2 and 3 get two, design 1 one at
                 // -2 and design 0 one at -3. Each line is a wide glow under a thin core.
                 using (Pen glow = new Pen(Color.FromArgb(70,40,220,255), 5f*s)) using (Pen core = new Pen(Color.FromArgb(235,150,245,255), 1.3f*s)) {

@@ -38,10 +38,10 @@ internal partial class SnowApp
         {
           // The two mirrored Beziers meet at the nose, x = 297. CloseFigure joins the tail ends,
           // so the outline forms one symmetric lens.
-          fin.AddBezier(60f * u, cy - 9f * u, 140f * u, cy - HoleLife * u, 230f * u, cy - 8f * u, 297f * u, cy);
-          fin.AddBezier(297f * u, cy, 230f * u, cy + 8f * u, 140f * u, cy + HoleLife * u, 60f * u, cy + 9f * u);
+          fin.AddBezier(60f * u, cy - 9f * u, 140f * u, cy - 13f * u, 230f * u, cy - 8f * u, 297f * u, cy);
+          fin.AddBezier(297f * u, cy, 230f * u, cy + 8f * u, 140f * u, cy + 13f * u, 60f * u, cy + 9f * u);
           fin.CloseFigure();
-          FillHull(g, fin, new RectangleF(60f * u, cy - HoleLife * u, 237f * u, 26f * u), light, dark, edge);
+          FillHull(g, fin, new RectangleF(60f * u, cy - 13f * u, 237f * u, 26f * u), light, dark, edge);
         }
         // The fins are filled after the body, so they sit on top of its rear edge, one above and
         // one below the centre line.
@@ -55,7 +55,7 @@ internal partial class SnowApp
       case 5:
         // Six equal spheres spaced 34 units apart, centred from x = 84 to x = 254. The glow lands
         // on the last one.
-        for (int i = 0; i < 6; i++) Sphere(g, (84 + i * 34) * u, cy, DinoLegLen * u, DinoLegLen * u, light, dark, edge);
+        for (int i = 0; i < 6; i++) Sphere(g, (84 + i * 34) * u, cy, 14 * u, 14 * u, light, dark, edge);
         Glow(g, 254f * u, cy, 5f * u);
         return;
       case 6:
@@ -76,10 +76,9 @@ internal partial class SnowApp
         foreach (float x in new float[] { 105f, 195f })
         {
           // Each ring is stroked twice on the same ellipse: a wide grey band, then a thin
-          // highlight on top. VorschauSekunden is the red channel here, so it must lie in 0 to 255
-          // or Color.FromArgb throws.
+          // highlight on top.
           using (Pen scar = new Pen(Color.FromArgb(125, 135, 152), 6f * u)) g.DrawEllipse(scar, (x - 16f) * u, cy - 35f * u, 32f * u, 70f * u);
-          using (Pen hi = new Pen(Color.FromArgb(VorschauSekunden, 230, 255), 1.3f * u)) g.DrawEllipse(hi, (x - 16f) * u, cy - 35f * u, 32f * u, 70f * u);
+          using (Pen hi = new Pen(Color.FromArgb(120, 230, 255), 1.3f * u)) g.DrawEllipse(hi, (x - 16f) * u, cy - 35f * u, 32f * u, 70f * u);
         }
         Sphere(g, 270f * u, cy, 20f * u, 12f * u, light, dark, edge);
         return;
@@ -139,7 +138,7 @@ internal partial class SnowApp
             float x = (76 + i * 15) * u;
             // Each leg pair takes one random value from r. The lower leg is offset 7 units to the
             // right and is 0.7 times the length of the upper one.
-            float dl = (DinoLegLen + (float)r.NextDouble() * 18f) * u;
+            float dl = (14f + (float)r.NextDouble() * 18f) * u;
             g.DrawLine(leg, x, cy - 11f * u, x, cy - 11f * u - dl);
             g.DrawLine(leg, x + 7f * u, cy + 11f * u, x + 7f * u, cy + 11f * u + dl * 0.7f);
           }
@@ -162,8 +161,8 @@ internal partial class SnowApp
           // Three Beziers and a straight base line trace the body from the tail round over the top
           // to the nose and back along the bottom. CloseFigure then joins the base to the start
           // point.
-          body.AddBezier(8f * u, cy + 18f * u, 8f * u, cy - 8f * u, 70f * u, cy - DinoLegLen * u, 120f * u, cy - 16f * u);
-          body.AddBezier(120f * u, cy - 16f * u, 190f * u, cy - 38f * u, 215f * u, cy - DinoLegLen * u, 292f * u, cy + 8f * u);
+          body.AddBezier(8f * u, cy + 18f * u, 8f * u, cy - 8f * u, 70f * u, cy - 14f * u, 120f * u, cy - 16f * u);
+          body.AddBezier(120f * u, cy - 16f * u, 190f * u, cy - 38f * u, 215f * u, cy - 14f * u, 292f * u, cy + 8f * u);
           body.AddBezier(292f * u, cy + 8f * u, 292f * u, cy + 20f * u, 280f * u, cy + 24f * u, 265f * u, cy + 24f * u);
           body.AddLine(265f * u, cy + 24f * u, 24f * u, cy + 24f * u);
           body.CloseFigure();
@@ -173,7 +172,7 @@ internal partial class SnowApp
         {
           // The canopy is one closed curve: CloseFigure adds the straight chord back from x = 226
           // to x = 128.
-          bubble.AddBezier(128f * u, cy - DinoLegLen * u, 165f * u, cy - 33f * u, 195f * u, cy - 26f * u, 226f * u, cy - 7f * u);
+          bubble.AddBezier(128f * u, cy - 14f * u, 165f * u, cy - 33f * u, 195f * u, cy - 26f * u, 226f * u, cy - 7f * u);
           bubble.CloseFigure();
           using (SolidBrush glass = new SolidBrush(Color.FromArgb(240, 95, 205, 240))) g.FillPath(glass, bubble);
         }
@@ -182,7 +181,7 @@ internal partial class SnowApp
         {
           // Each of the two pads draws a wide translucent ellipse first and a smaller opaque plate
           // over it. Both are filled below the body's base at cy + 24u.
-          using (SolidBrush spout = new SolidBrush(Color.FromArgb(110, 40, 220, 255))) g.FillEllipse(spout, (x - 30f) * u, cy + 22f * u, 60f * u, HoleLife * u);
+          using (SolidBrush spout = new SolidBrush(Color.FromArgb(110, 40, 220, 255))) g.FillEllipse(spout, (x - 30f) * u, cy + 22f * u, 60f * u, 13f * u);
           using (SolidBrush plate = new SolidBrush(Color.FromArgb(235, 170, 245, 255))) g.FillEllipse(plate, (x - 20f) * u, cy + 24f * u, 40f * u, 6f * u);
         }
         using (SolidBrush headlight = new SolidBrush(Color.FromArgb(255, 255, 245, 190))) g.FillEllipse(headlight, 279f * u, cy + 7f * u, 10f * u, 5f * u);
@@ -195,7 +194,7 @@ internal partial class SnowApp
         PointF[] pts = new PointF[] { new PointF(26f * u, cy - 16f * u), new PointF(296f * u, cy - 16f * u), new PointF(274f * u, cy + 10f * u), new PointF(4f * u, cy + 10f * u) };
         using (LinearGradientBrush body = new LinearGradientBrush(new RectangleF(0f, cy - 17f * u, 300f * u, 28f * u), light, dark, 90f)) g.FillPolygon(body, pts);
         g.DrawPolygon(edge, pts);
-        using (SolidBrush melt = new SolidBrush(Color.FromArgb(52, 58, 74))) g.FillRectangle(melt, 4f * u, cy + 10f * u, 270f * u, DinoLegLen * u);
+        using (SolidBrush melt = new SolidBrush(Color.FromArgb(52, 58, 74))) g.FillRectangle(melt, 4f * u, cy + 10f * u, 270f * u, 14f * u);
         using (Pen ridge = new Pen(Color.FromArgb(110, 40, 46, 60), 1f * u))
           for (int i = 1; i < 9; i++) g.DrawLine(ridge, (26 + i * 30) * u, cy - 16f * u, (4 + i * 30) * u, cy + 10f * u);
         using (Pen rail = new Pen(Color.FromArgb(230, 130, 245, 255), 1.6f * u)) g.DrawLine(rail, 12f * u, cy + 17f * u, 266f * u, cy + 17f * u);
@@ -205,7 +204,7 @@ internal partial class SnowApp
         // The hoop box is 72 wide from x = 141, so it is centred at x = 177 with radius 36. The
         // spokes and the hub sphere use that same centre.
         using (Pen hoop = new Pen(Color.FromArgb(150, 160, 178), 8f * u)) g.DrawEllipse(hoop, 141f * u, cy - 36f * u, 72f * u, 72f * u);
-        using (Pen hi = new Pen(Color.FromArgb(VorschauSekunden, 230, 255), 1.3f * u)) g.DrawEllipse(hi, 141f * u, cy - 36f * u, 72f * u, 72f * u);
+        using (Pen hi = new Pen(Color.FromArgb(120, 230, 255), 1.3f * u)) g.DrawEllipse(hi, 141f * u, cy - 36f * u, 72f * u, 72f * u);
         using (Pen spoke = new Pen(dark, 3f * u))
           for (int i = 0; i < 4; i++)
           {
@@ -245,14 +244,13 @@ internal partial class SnowApp
           foreach (float wx in new float[] { 92f, 206f, 240f }) { g.DrawLine(leg, wx * u, cy - 26f * u, (wx + 44f) * u, cy - 36f * u); g.FillPie(wheel, (wx - 12f) * u, cy - 33f * u, 24f * u, 24f * u, 180f, 180f); }
         break;
       case 20:
-        // This call has four arguments, so VorschauSekunden is the alpha of the pad's ellipse and
-        // must lie in 0 to 255.
-        using (SolidBrush pool = new SolidBrush(Color.FromArgb(VorschauSekunden, 40, 220, 255))) g.FillEllipse(pool, 30f * u, cy + 16f * u, 240f * u, HoleLife * u);
+        // This call has four arguments, so 120 is the alpha of the pad's ellipse.
+        using (SolidBrush pool = new SolidBrush(Color.FromArgb(120, 40, 220, 255))) g.FillEllipse(pool, 30f * u, cy + 16f * u, 240f * u, 13f * u);
         using (SolidBrush fin = new SolidBrush(Color.FromArgb(200, 205, 218)))
         {
           // The tail fins are drawn before the body so that the body covers their bases.
           g.FillPolygon(fin, new PointF[] { new PointF(16f * u, cy - 2f * u), new PointF(28f * u, cy - 30f * u), new PointF(48f * u, cy - 12f * u) });
-          g.FillPolygon(fin, new PointF[] { new PointF(34f * u, cy - 6f * u), new PointF(44f * u, cy - 26f * u), new PointF(62f * u, cy - DinoLegLen * u) });
+          g.FillPolygon(fin, new PointF[] { new PointF(34f * u, cy - 6f * u), new PointF(44f * u, cy - 26f * u), new PointF(62f * u, cy - 14f * u) });
         }
         using (GraphicsPath f = new GraphicsPath())
         {
@@ -262,7 +260,7 @@ internal partial class SnowApp
           f.AddBezier(200f * u, cy - 18f * u, 255f * u, cy - 15f * u, 290f * u, cy - 6f * u, 297f * u, cy + 4f * u);
           f.AddBezier(297f * u, cy + 4f * u, 290f * u, cy + 16f * u, 250f * u, cy + 20f * u, 200f * u, cy + 20f * u);
           f.AddLine(200f * u, cy + 20f * u, 40f * u, cy + 20f * u);
-          f.AddBezier(40f * u, cy + 20f * u, 22f * u, cy + 20f * u, 10f * u, cy + DinoLegLen * u, 10f * u, cy + 6f * u);
+          f.AddBezier(40f * u, cy + 20f * u, 22f * u, cy + 20f * u, 10f * u, cy + 14f * u, 10f * u, cy + 6f * u);
           f.CloseFigure();
           FillHull(g, f, new RectangleF(10f * u, cy - 22f * u, 287f * u, 42f * u), Color.FromArgb(250, 250, 253), Color.FromArgb(168, 175, 192), edge);
         }
@@ -287,7 +285,7 @@ internal partial class SnowApp
       {
         // One point array serves both the body fill and, later, the red and neon outlines, so the
         // two stay aligned.
-        PointF[] pts = new PointF[] { new PointF(10f * u, cy - 22f * u), new PointF(70f * u, cy - DinoLegLen * u), new PointF(150f * u, cy - 20f * u), new PointF(215f * u, cy - 12f * u), new PointF(296f * u, cy + 2f * u), new PointF(215f * u, cy + DinoLegLen * u), new PointF(150f * u, cy + 22f * u), new PointF(70f * u, cy + 16f * u), new PointF(10f * u, cy + 22f * u) };
+        PointF[] pts = new PointF[] { new PointF(10f * u, cy - 22f * u), new PointF(70f * u, cy - 14f * u), new PointF(150f * u, cy - 20f * u), new PointF(215f * u, cy - 12f * u), new PointF(296f * u, cy + 2f * u), new PointF(215f * u, cy + 14f * u), new PointF(150f * u, cy + 22f * u), new PointF(70f * u, cy + 16f * u), new PointF(10f * u, cy + 22f * u) };
         // The fins come first so the body, filled next, covers their inner edges.
         using (SolidBrush fin = new SolidBrush(Color.FromArgb(24, 25, 31)))
         {
@@ -312,8 +310,8 @@ internal partial class SnowApp
           skull.StartCap = skull.EndCap = LineCap.Round;
           // The crossed bones are drawn before the skull, so the skull and jaw painted next lie
           // over them.
-          g.DrawLine(skull, 132f * u, cy + HoleLife * u, 164f * u, cy + 18f * u);
-          g.DrawLine(skull, 164f * u, cy + HoleLife * u, 132f * u, cy + 18f * u);
+          g.DrawLine(skull, 132f * u, cy + 13f * u, 164f * u, cy + 18f * u);
+          g.DrawLine(skull, 164f * u, cy + 13f * u, 132f * u, cy + 18f * u);
         }
         using (SolidBrush white = new SolidBrush(Color.FromArgb(240, 240, 235)))
         {
@@ -338,7 +336,7 @@ internal partial class SnowApp
         using (SolidBrush stripe = new SolidBrush(Color.FromArgb(250, 190, 40)))
           for (int i = 0; i < 6; i++) g.FillPolygon(stripe, new PointF[] { new PointF((64 + i * 30) * u, cy + 18f * u), new PointF((76 + i * 30) * u, cy - 7f * u), new PointF((90 + i * 30) * u, cy + 18f * u) });
         foreach (float x in new float[] { 92f, 140f, 188f })
-          HullRect(g, x * u, cy - 35f * u, 34f * u, 15f * u, 7f * u, Color.FromArgb(235, 165, 45), Color.FromArgb(VorschauSekunden, 62, 18), edge);
+          HullRect(g, x * u, cy - 35f * u, 34f * u, 15f * u, 7f * u, Color.FromArgb(235, 165, 45), Color.FromArgb(120, 62, 18), edge);
         HullRect(g, 252f * u, cy - 11f * u, 26f * u, 22f * u, 4f * u, Color.FromArgb(80, 84, 94), Color.FromArgb(28, 30, 38), edge);
         HullRect(g, 276f * u, cy - 6f * u, 21f * u, 12f * u, 2f * u, Color.FromArgb(150, 155, 165), Color.FromArgb(55, 58, 68), edge);
         Glow(g, 294f * u, cy, 3.5f * u);

@@ -417,7 +417,7 @@ internal partial class SnowApp { // geld/physics
                 path.AddBezier(cx, cy - 0.5f * k, cx + 16 * k, cy, cx + 16 * k, cy - 18 * k, cx + 4 * k, cy - 21 * k);
                 path.CloseFigure();
                 using (var b = new LinearGradientBrush(new RectangleF(cx - 16 * k, cy - 22 * k, 32 * k, 23 * k),
-                    Color.FromArgb(225, 185, VorschauSekunden), Color.FromArgb(150, 100, 50), 60f))
+                    Color.FromArgb(225, 185, 120), Color.FromArgb(150, 100, 50), 60f))
                     g.FillPath(b, path);
                 using (var pen = new Pen(Color.FromArgb(110, 70, 30), Math.Max(1f, 0.9f * k)))
                     g.DrawPath(pen, path);
@@ -432,8 +432,8 @@ internal partial class SnowApp { // geld/physics
                 using (var shade = new SolidBrush(Color.FromArgb(110, 70, 25))) {
                     SizeF s = g.MeasureString("€", f);
                     // A shadow copy is drawn 0.8k down-right, then the gold sign on top.
-                    g.DrawString("€", f, shade, cx - s.Width / 2 + 0.8f * k, cy - HoleLife * k - s.Height / 2 + 0.8f * k);
-                    g.DrawString("€", f, gold, cx - s.Width / 2, cy - HoleLife * k - s.Height / 2);
+                    g.DrawString("€", f, shade, cx - s.Width / 2 + 0.8f * k, cy - 13f * k - s.Height / 2 + 0.8f * k);
+                    g.DrawString("€", f, gold, cx - s.Width / 2, cy - 13 * k - s.Height / 2);
                 }
             }
         } else {
@@ -443,7 +443,7 @@ internal partial class SnowApp { // geld/physics
                 ? (int)((12 + p.Level * 6) * Math.Max(0.15f, p.Left))
                 : (int)((18 + p.Level * 6) * Math.Max(0.15f, p.Left));
             float colW = 18 * k;
-            float colH = DinoLegLen * k * (0.35f + 0.65f * p.Left);
+            float colH = 14f * k * (0.35f + 0.65f * p.Left);
             for (int i = 0; i < col; i++) {
                 double u = rnd.NextDouble() * 2 - 1;
                 float x = cx + (float)u * colW;
@@ -458,7 +458,7 @@ internal partial class SnowApp { // geld/physics
             }
             if (theme == "kirsch") {
                 // The blossom bitmap is created here and disposed after drawing.
-                var bl = ThemeIcons.Blossom((int)(DinoLegLen * k));
+                var bl = ThemeIcons.Blossom((int)(14 * k));
                 for (int i = 0; i < 2 + p.Level / 2; i++)
                     g.DrawImage(bl, cx + (float)(rnd.NextDouble() - 0.5) * 22f * k - 7 * k,
                                 cy - colH * 0.75f - (float)rnd.NextDouble() * 4f * k - 7 * k);
@@ -559,7 +559,7 @@ internal partial class SnowApp { // geld/physics
         Rectangle scr = Screen.FromPoint(cp).Bounds;
         string emoji = theme == "geld" ? "💰" : theme == "herbst" ? "🍂" : "🌸";
         string hint = emoji + " " + PileName + ":  Klick = setzen / größer machen  ·  Rechtsklick = weg  ·  Esc = fertig  ·  Danach Doppelklick = Explosion!";
-        using (var f = new Font("Segoe UI", HoleLife * S, FontStyle.Regular, GraphicsUnit.Pixel)) {
+        using (var f = new Font("Segoe UI", 13 * S, FontStyle.Regular, GraphicsUnit.Pixel)) {
             SizeF ts = g.MeasureString(hint, f);
             float w = ts.Width + 24 * S, h = ts.Height + 12 * S;
             float bx = scr.Left - virt.X + (scr.Width - w) / 2, by = scr.Top - virt.Y + 48 * S;

@@ -213,21 +213,21 @@ partial class SnowApp
     }
 
     /// <summary>
-    /// Returns true when the message should count as handled. Message 0x201 adds a pulse at the
+    /// Returns true when the message should count as handled. WM_LBUTTONDOWN adds a pulse at the
     /// point in surface coordinates, with at most four pulses at once. It sets swallowUp even when
-    /// the list is full, so the next 0x202 is consumed too. Any other message, and 0x202 without
-    /// that flag, returns false.
+    /// the list is full, so the next WM_LBUTTONUP is consumed too. Any other message, and
+    /// WM_LBUTTONUP without that flag, returns false.
     /// </summary>
     bool NeonBuildHook(int msg, Point pt)
     {
-        if (msg == 0x201)
+        if (msg == Native.WM_LBUTTONDOWN)
         {
             Emp e = new Emp(); e.X = pt.X - virt.X; e.Y = pt.Y - virt.Y;
             if (emps.Count < 4) emps.Add(e);
             swallowUp = true;
             return true;
         }
-        if (msg == 0x202 && swallowUp) { swallowUp = false; return true; }
+        if (msg == Native.WM_LBUTTONUP && swallowUp) { swallowUp = false; return true; }
         return false;
     }
 
@@ -250,7 +250,7 @@ partial class SnowApp
     {
         // Kinds 0, 4, 6 and 8 count as meat eaters. Every other value, including a negative one,
         // returns false.
-        return kind == 0 || kind == 4 || kind == 6 || kind == 8;
+        return kind == 0 || kind == 4 || kind == FireDino || kind == 8;
     }
 
     Bitmap MakePara()

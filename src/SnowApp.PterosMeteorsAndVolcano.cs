@@ -197,7 +197,7 @@ partial class SnowApp
                     // Treats the last entry of dinos as the hatchling, so this needs SpawnDino to
                     // append to the list. The hatchling then becomes a tame Kind 6 at scale 0.55.
                     Dino d = dinos[dinos.Count - 1];
-                    d.Kind = 6; d.Scale = 0.55f; d.Tame = true; d.FireT = 1.2f;
+                    d.Kind = FireDino; d.Scale = 0.55f; d.Tame = true; d.FireT = 1.2f;
                     for (int k = 0; k < 3; k++) Blast(r.Left + e.Dx, r.Top - 10 * S, 20);
                 }
             }

@@ -43,10 +43,10 @@ partial class SnowApp
     bool StormBuildHook(int msg, Point pt)
     {
         // Klickmodus: Linksklick schlägt dort ein Blitz ein, auch freistehend
-        if (msg == 0x0201)
+        if (msg == Native.WM_LBUTTONDOWN)
         {
-            // 0x0201 is WM_LBUTTONDOWN. The strike lands at the click, converted to surface
-            // coordinates, unless the click falls inside fsRect. The click is consumed either way.
+            // The strike lands at the click, converted to surface coordinates, unless the click
+            // falls inside fsRect. The click is consumed either way.
             if (fsRect.IsEmpty || !fsRect.Contains(pt))
                 Strike(pt.X - virt.X, pt.Y - virt.Y);
             // Also eats the matching WM_LBUTTONUP, so the window underneath never receives a lone
@@ -54,7 +54,7 @@ partial class SnowApp
             swallowUp = true;
             return true;
         }
-        if (msg == 0x0202 && swallowUp) { swallowUp = false; return true; }
+        if (msg == Native.WM_LBUTTONUP && swallowUp) { swallowUp = false; return true; }
         return false;
     }
 
@@ -528,8 +528,8 @@ partial class SnowApp
             // not flip back and forth.
             if (Math.Abs(f.Vx) > 8 * S) f.Facing += (face - f.Facing) * Math.Min(1, dt * 4);
             float spd = (float)Math.Sqrt(f.Vx * f.Vx + f.Vy * f.Vy);
-            // Phase advances faster as the fish swims faster, using DinoLegLen*S as the divisor.
-            f.Phase += dt * (5 + spd / (DinoLegLen * S));
+            // Phase advances faster as the fish swims faster, using 14*S as the divisor.
+            f.Phase += dt * (5 + spd / (14 * S));
             if (f.Wiggle > 0) f.Wiggle -= dt * 2;
             if (!f.Far && f.Type != 5)
             {
@@ -600,12 +600,11 @@ partial class SnowApp
 
     bool FishBuildHook(int msg, Point pt)
     {
-        if (msg == 0x0201) // Futter ins Wasser
+        if (msg == Native.WM_LBUTTONDOWN) // Futter ins Wasser
         {
-            // Each click adds 6–10 pellets, stopping early once the food count reaches
-            // VorschauSekunden.
+            // Each click adds 6–10 pellets, stopping early once the food count reaches 120.
             int n = 6 + rnd.Next(5);
-            for (int i = 0; i < n && food.Count < VorschauSekunden; i++)
+            for (int i = 0; i < n && food.Count < 120; i++)
             {
                 Food f = new Food();
                 // Pellets scatter ±15*S horizontally and ±6*S vertically around the click,
@@ -616,7 +615,7 @@ partial class SnowApp
             }
             swallowUp = true; return true;
         }
-        if (msg == 0x0202 && swallowUp) { swallowUp = false; return true; }
+        if (msg == Native.WM_LBUTTONUP && swallowUp) { swallowUp = false; return true; }
         return false;
     }
 

@@ -58,7 +58,7 @@ internal partial class SnowApp {
                     if (anchor != null) {
                         th.AnchorDx = th.X - (anchor.R.Left - virt.X);
                     }
-                    Glint(pile.X, pile.Y - DinoLegLen * S, 8);
+                    Glint(pile.X, pile.Y - 14 * S, 8);
                     SpawnCop(th);
                 }
                 break;
@@ -101,7 +101,7 @@ internal partial class SnowApp {
                     th.SackLevel = pile.Level;
                     th.FlyX = pile.X;
                     th.FlyY = pile.Y;
-                    Glint(pile.X, pile.Y - DinoLegLen * S, 8);
+                    Glint(pile.X, pile.Y - 14 * S, 8);
                     if (th.Mode == 2) { th.Carry = true; }
                 }
                 if (th.Mode == 1 && th.Grabbed && th.T >= 1.1f) {
@@ -195,7 +195,7 @@ internal partial class SnowApp {
             f.X = SackX(th);
             f.Y = th.Y - 20f * S;
             f.Vx = -th.Dir * S * (30 + rnd.Next(70));
-            f.Vy = -S * (VorschauSekunden + rnd.Next(110));
+            f.Vy = -S * (120 + rnd.Next(110));
             f.Freq = 8f;
             f.Thick = 2.2f * S;
             f.Bounced = true;
@@ -301,7 +301,7 @@ internal partial class SnowApp {
                     Pile sack = new Pile();
                     sack.X = th.Mode == 0
                         ? th.X + th.Dir * 12f * S
-                        : SackX(th) - th.Dir * DinoLegLen * S;
+                        : SackX(th) - th.Dir * 14f * S;
                     sack.Y = th.Y - 12f * S;
                     sack.Vy = -260f * S;
                     sack.Level = Math.Max(1, th.SackLevel);
@@ -381,7 +381,7 @@ internal partial class SnowApp {
                 float tx = th.X, tt = th.T;
                 int ts = th.State;
                 th.X = th.State == 3 ? th.X + th.Dir * 44f * s
-                     : th.Grabbed ? th.FlyX - th.Dir * DinoLegLen * s
+                     : th.Grabbed ? th.FlyX - th.Dir * 14f * s
                      : th.StopX - th.Dir * 86f * s;
                 if (ts == 6) { th.State = th.T < 0.7f ? 1 : 3;
                     th.T = th.T < 0.7f ? th.T : 0f; }
@@ -485,12 +485,12 @@ internal partial class SnowApp {
         g.ScaleTransform(th.Dir, 1f);
         float spin = moving ? fallTime * 1100f : 0f;
         DrawWheel(g, -13f * s, -5.5f * s, 5.5f * s, spin);
-        DrawWheel(g, DinoLegLen * s, -5.5f * s, 5.5f * s, spin);
+        DrawWheel(g, 14f * s, -5.5f * s, 5.5f * s, spin);
         using (Pen f = new Pen(Color.FromArgb(200, 30, 30), 2.4f * s)) {
             f.StartCap = f.EndCap = LineCap.Round;
             g.DrawLine(f, -13f * s, -5.5f * s, -3f * s, -12f * s);
             g.DrawLine(f, -3f * s, -12f * s, 8f * s, -12f * s);
-            g.DrawLine(f, 8f * s, -12f * s, DinoLegLen * s, -5.5f * s);
+            g.DrawLine(f, 8f * s, -12f * s, 14f * s, -5.5f * s);
             g.DrawLine(f, 9f * s, -12f * s, 11f * s, -18f * s);
         }
         using (SolidBrush tank = new SolidBrush(

@@ -371,7 +371,7 @@ internal partial class SnowApp {
     // Build mode: a left-click inserts a spaceship; the click and its release
     // are swallowed
     private bool FleetBuildHook(int msg, Point pt) {
-        if (msg == 0x0201) {                      // WM_LBUTTONDOWN
+        if (msg == Native.WM_LBUTTONDOWN) {
             // At eight ships the click still gets swallowed but adds no ship; the point is
             // converted from screen to surface coordinates.
             if (ships.Count < 8)
@@ -381,7 +381,7 @@ internal partial class SnowApp {
             swallowUp = true;
             return true;
         }
-        if (msg == 0x0202 && swallowUp) {         // WM_LBUTTONUP
+        if (msg == Native.WM_LBUTTONUP && swallowUp) {
             swallowUp = false;
             return true;
         }

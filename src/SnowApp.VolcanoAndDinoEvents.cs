@@ -365,7 +365,7 @@ internal partial class SnowApp {
       fightTimer = 15f;
       List<Dino> cand = new List<Dino>();
       foreach (Dino d in dinos)
-        if (!d.Baby && d.Kind != 4 && d.Kind != 6 && DinoFree(d) && !d.Sleeping) cand.Add(d);
+        if (!d.Baby && d.Kind != 4 && d.Kind != FireDino && DinoFree(d) && !d.Sleeping) cand.Add(d);
       Dino a = null, b = null;
       // Takes the first pair on the same window that is between 90*S and 900*S apart; the outer
       // loop stops once a is set.
