@@ -194,15 +194,15 @@ internal partial class SnowApp
                 body = Color.FromArgb(255,60,170,255); dark = Color.FromArgb(255,120,230,255); fin = Color.FromArgb(220,120,200,255); stripe = fin; halfH = 6; break;
         }
         // Tail length: 15 for type 3, otherwise 10.
-        float wutelL = f.Type == 3 ? 15f : 10f;
+        float tailLen = f.Type == 3 ? 15f : 10f;
         // Schwanz (hinten, links)
         using (GraphicsPath pf = new GraphicsPath())
         {
             // Only the tail tips move by wig·4, so the tail flaps while its joint at (-12, 0)
             // stays fixed to the body.
             float ty = wig*4f;
-            pf.AddPolygon(new PointF[]{ new PointF(-12, 0), new PointF(-12-wutelL, -wutelL*0.8f+ty),
-                new PointF(-12-wutelL*0.7f, ty), new PointF(-12-wutelL, wutelL*0.8f+ty) });
+            pf.AddPolygon(new PointF[]{ new PointF(-12, 0), new PointF(-12-tailLen, -tailLen*0.8f+ty),
+                new PointF(-12-tailLen*0.7f, ty), new PointF(-12-tailLen, tailLen*0.8f+ty) });
             using (SolidBrush b = new SolidBrush(Alpha(fin, alpha))) g.FillPath(b, pf);
         }
         // Rückenflosse
@@ -274,7 +274,7 @@ internal partial class SnowApp
         // Auge (vorne)
         using (SolidBrush w = new SolidBrush(Color.FromArgb(alpha,255,255,255))) g.FillEllipse(w, 9.5f, -4.5f, 5, 5);
         // The pupil lies inside the white of the eye (x 9.5 to 14.5), shifted toward the nose.
-        using (SolidBrush pu = new SolidBrush(Color.FromArgb(alpha, 15,15,20))) g.FillEllipse(pu, 11.3f, -3.3f, 2.6f, 2.6f);
+        using (SolidBrush pupil = new SolidBrush(Color.FromArgb(alpha, 15,15,20))) g.FillEllipse(pupil, 11.3f, -3.3f, 2.6f, 2.6f);
         // Pairs with the Save above; no path in this method returns between the two.
         g.Restore(st);
     }
@@ -418,7 +418,7 @@ internal partial class SnowApp
         Native.RECT r;
         // A nonzero result from DwmGetWindowAttribute means the query failed, and GetWindowRect
         // fills r instead.
-        if (Native.DwmGetWindowAttribute(h, 9, out r, Marshal.SizeOf(typeof(Native.RECT))) != 0) Native.GetWindowRect(h, out r);
+        if (Native.DwmGetWindowAttribute(h, Native.DWMWA_EXTENDED_FRAME_BOUNDS, out r, Marshal.SizeOf(typeof(Native.RECT))) != 0) Native.GetWindowRect(h, out r);
         return Rectangle.FromLTRB(r.L, r.T, r.R, r.B);
     }
 
@@ -479,7 +479,7 @@ internal partial class SnowApp
     {
         frame = Rectangle.Empty;
         Native.RECT wr; if (!Native.GetWindowRect(h, out wr)) return null;
-        Native.RECT dr; if (Native.DwmGetWindowAttribute(h, 9, out dr, Marshal.SizeOf(typeof(Native.RECT))) != 0) dr = wr;
+        Native.RECT dr; if (Native.DwmGetWindowAttribute(h, Native.DWMWA_EXTENDED_FRAME_BOUNDS, out dr, Marshal.SizeOf(typeof(Native.RECT))) != 0) dr = wr;
         int ww = wr.R - wr.L, wh = wr.B - wr.T;
         if (ww <= 0 || wh <= 0 || ww > 9000 || wh > 9000) return null;
         frame = Rectangle.FromLTRB(dr.L, dr.T, dr.R, dr.B);

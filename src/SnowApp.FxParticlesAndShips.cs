@@ -208,7 +208,7 @@ internal partial class SnowApp {
         // behind the entry edge, and 46·S lower than the one before.
         int dir=(side==0)?1:-1; float w=shipSpr[19,0].Width*0.95f;
         for(int i=0;i<count;i++){
-            Capital c=SpawnShip((dir>0?-w/2/1f:surf.W+w/2/1f)-dir*i*(w+50*S), y+i*46*S, 19);
+            Capital c=SpawnShip((dir>0?-w/2:surf.W+w/2)-dir*i*(w+50*S), y+i*46*S, 19);
             // State 0 with Life 999 marks the ship as active.
             c.V=19;c.Side=side;c.Scale=0.95f;c.Vx=dir*speed;c.State=0;c.T=0;c.Life=999;
         }
@@ -386,7 +386,7 @@ internal partial class SnowApp {
             EnsureShipSprite(FireDesign);
             float w = shipSpr[FireDesign,0].Width*0.85f;
             // Enters just beyond the start edge, at a height of 110–280 times S.
-            Capital c = SpawnShip(dir>0 ? -w/2/1f : surf.W+w/2/1f, S*(float)(110+rnd.NextDouble()*170), FireDesign);
+            Capital c = SpawnShip(dir>0 ? -w/2 : surf.W+w/2, S*(float)(110+rnd.NextDouble()*170), FireDesign);
             c.Side=side; c.Scale=0.85f; c.Vx=dir*135*S;
             c.State=0; c.T=0; c.Life=999;
         }

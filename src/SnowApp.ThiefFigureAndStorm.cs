@@ -23,7 +23,7 @@ partial class SnowApp
     void DrawThiefFigure(Graphics g, Thief th, bool bubble)
     {
         // Every size below is multiplied by s, so the figure is laid out in unscaled units.
-        float s = this.S;
+        float s = S;
         // Seil zur Decke (beim Anseilen / Streifzug)
         if (th.Mode == 0 && (th.State == 0 || th.State == 4 || (th.State == 1 && th.T < 0.35f)))
         {
@@ -53,7 +53,7 @@ partial class SnowApp
             boot.StartCap = boot.EndCap = LineCap.Round;
             // The legs are drawn at angles +swing and −swing, so they scissor. With swing 0, both
             // run straight down 12s from the hip to the feet.
-            g.DrawLine(legPen, 0, hipY, (float)Math.Sin(swing) * 11f * s, hipY + (float)Math.Cos(swing) * 12f * s - fallLift * 0);
+            g.DrawLine(legPen, 0, hipY, (float)Math.Sin(swing) * 11f * s, hipY + (float)Math.Cos(swing) * 12f * s);
             g.DrawLine(legPen, 0, hipY, (float)Math.Sin(-swing) * 11f * s, hipY + (float)Math.Cos(-swing) * 12f * s);
             if (th.Carry)
             {
@@ -155,7 +155,7 @@ partial class SnowApp
     // Polizeiauto (seitlich, Blick auf die Fahrerseite)
     void DrawCop(Graphics g, CopCar c)
     {
-        float s = this.S;
+        float s = S;
         // red flips sign every π/16 ≈ 0.196 units of fallTime. It drives both the glow side and
         // which beacon half is bright.
         bool red = Math.Sin(fallTime * 16) > 0;
@@ -193,7 +193,7 @@ partial class SnowApp
             // by hand after it is drawn.
             GraphicsPath roof = RoundRect(-34f * s, -16f * s, 68f * s, 11f * s, 3.5f * s);
             using (SolidBrush wb = new SolidBrush(weiss)) g.FillPath(wb, roof);
-            using (SolidBrush blne = new SolidBrush(blau)) g.FillRectangle(blne, -33.5f * s, -12f * s, 67f * s, 3.4f * s);
+            using (SolidBrush stripe = new SolidBrush(blau)) g.FillRectangle(stripe, -33.5f * s, -12f * s, 67f * s, 3.4f * s);
             using (Pen outline = new Pen(Color.FromArgb(70, 80, 95), Math.Max(1f, 0.8f * s))) g.DrawPath(outline, roof);
             roof.Dispose();
 
@@ -630,7 +630,7 @@ partial class SnowApp
             // The shower stops adding once sparks holds more than 1500.
             if (sparks.Count > 1500) break;
             Spark sp = new Spark();
-            sp.Kind = 1; sp.Color = (byte)(rnd.NextDouble() < 0.5 ? 1 : 4);
+            sp.Kind = 1; sp.Color = rnd.NextDouble() < 0.5 ? 1 : 4;
             sp.X = tx; sp.Y = ty;
             // −π/2 ± 1.4 rad fans the sparks upward from the hit at 120–440·S.
             double a = -Math.PI / 2 + (rnd.NextDouble() - 0.5) * 2.8;
