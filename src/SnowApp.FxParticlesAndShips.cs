@@ -258,8 +258,7 @@ internal partial class SnowApp {
     void InitFleet() {
         if (shipSpr != null) return;
         InitFireBrushes();
-        int maxD = ShipDesigns;
-        shipSpr = new Bitmap[maxD, 2];
+        shipSpr = new Bitmap[ShipDesigns, 2];
         ufoSpr = MakeUfo(); cowSpr = MakeCow(); monaSpr = MakeMona(); donutSpr = MakeDonut(); goghSpr=MakeGogh();
         paintingPool = new Bitmap[]{ monaSpr, MakeErmine(), MakeVitruv(), goghSpr, MakeSunflowers(), MakeSelfPortrait() };
         // Designs 0–21 and 47 are built up front. Other designs are built later through
@@ -321,9 +320,9 @@ internal partial class SnowApp {
 
                 else if (v == 0) {                          // langes Deck mit Ring
                     HullRect(g, 50*s, ch2-7*s, 205*s, 14*s, 5*s, hull, hullS, pen);
-                    Pen tr = new Pen(Color.FromArgb(120,130,148),7*s); using (tr){ g.DrawEllipse(tr, 124*s, ch2-35*s, 36*s, 70*s); }
-                    Pen led = new Pen(Color.FromArgb(190,200,214),1.5f*s); using (led){ g.DrawEllipse(led, 124*s, ch2-35*s, 36*s, 70*s); }
-                    Pen line = new Pen(hullS,2.5f*s); using (line){ g.DrawLine(line, 142*s, ch2-34*s, 142*s, ch2+34*s); }
+                    using (Pen tr = new Pen(Color.FromArgb(120,130,148),7*s)) { g.DrawEllipse(tr, 124*s, ch2-35*s, 36*s, 70*s); }
+                    using (Pen led = new Pen(Color.FromArgb(190,200,214),1.5f*s)) { g.DrawEllipse(led, 124*s, ch2-35*s, 36*s, 70*s); }
+                    using (Pen line = new Pen(hullS,2.5f*s)) { g.DrawLine(line, 142*s, ch2-34*s, 142*s, ch2+34*s); }
                     HullRect(g, 245*s, ch2-13*s, 46*s, 26*s, 12*s, hull, hullS, pen);
                 } else if (v == 1) {                        // Frachter: flaches Deck mit Containern
                     HullRect(g, 50*s, ch2-4*s, 220*s, 8*s, 2*s, edge, hullDark, pen);
@@ -402,21 +401,21 @@ internal partial class SnowApp {
             }
             if (c.V==FireDesign && c.State==0) {
                 // naechstes Ziel voraus (inkl. Jaeger) anpeilen, dann Feueraura
-                float cy=c.X + c.Dir*shipSpr[c.V,0].Width*c.Scale*0.5f, cz=c.Y;
+                float muzzleX=c.X + c.Dir*shipSpr[c.V,0].Width*c.Scale*0.5f, muzzleY=c.Y;
                 Capital best=null; Fighter bestF=null; float bd=560*S;
                 // Candidates are live ships ahead (dx has the same sign as Dir) within 560·S,
                 // excluding designs 19, 20, LinerDesign and FireDesign. A nearer fighter then
                 // replaces any ship target.
-                foreach(Capital t in ships) if(t!=c && t.State==0 && t.V!=19 && t.V!=LinerDesign && t.V!=20 && t.V!=FireDesign) { float dx=t.X-cy,d=(float)Math.Sqrt(dx*dx+(t.Y-cz)*(t.Y-cz)); if(Math.Sign(dx)==c.Dir && d<bd){bd=d;best=t;} }
-                foreach(Fighter f in fighters) { float dx=f.X-cy,d=(float)Math.Sqrt(dx*dx+(f.Y-cz)*(f.Y-cz)); if(Math.Sign(dx)==c.Dir && d<bd){bd=d;bestF=f;best=null;} }
+                foreach(Capital t in ships) if(t!=c && t.State==0 && t.V!=19 && t.V!=LinerDesign && t.V!=20 && t.V!=FireDesign) { float dx=t.X-muzzleX,d=(float)Math.Sqrt(dx*dx+(t.Y-muzzleY)*(t.Y-muzzleY)); if(Math.Sign(dx)==c.Dir && d<bd){bd=d;best=t;} }
+                foreach(Fighter f in fighters) { float dx=f.X-muzzleX,d=(float)Math.Sqrt(dx*dx+(f.Y-muzzleY)*(f.Y-muzzleY)); if(Math.Sign(dx)==c.Dir && d<bd){bd=d;bestF=f;best=null;} }
                 if (best!=null || bestF!=null) {
                     float tx=best!=null?best.X:bestF.X, ty=best!=null?best.Y:bestF.Y;
                     // Steers toward the target's height at twice the offset, clamped to ±45·S per
                     // second. An offset of 10 gives 20·S per second.
-                    c.Y += Math.Max(-45f,Math.Min(45f,(ty-cz)*2.0f))*S*dt;
+                    c.Y += Math.Max(-45f,Math.Min(45f,(ty-muzzleY)*2.0f))*S*dt;
                     // While c.T mod 3 is at most 1.7, the aura is on for 1.7 s of every 3 s. JetA
                     // is the angle to the target in degrees.
-                    if (c.T%3f <= 1.7f) { c.JetOn=true; c.JetA=(float)(Math.Atan2(ty-cz,tx-cy)*180/Math.PI); // alle 3 s: Aura
+                    if (c.T%3f <= 1.7f) { c.JetOn=true; c.JetA=(float)(Math.Atan2(ty-muzzleY,tx-muzzleX)*180/Math.PI); // alle 3 s: Aura
                         // A ship within 500·S is lit if not already burning, and BurnT 0.01 starts
                         // its count. A fighter within 330·S is blasted and removed at once.
                         if (bd<500*S) { if(best!=null && best.BurnT<=0) best.BurnT=0.01f; if(bestF!=null && bd<330*S) {Blast(bestF.X,bestF.Y,30);fighters.Remove(bestF);} }
