@@ -31,10 +31,9 @@ internal partial class SnowApp {
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // vier Beine
             foreach (float lx in new float[] { 5f, 9f, 19f, 23f }) {
-                float lxs = (float)lx;
                 // Each leg runs from grid y 13 down to one unit above the bottom edge; legs are
                 // drawn before the body so the body hides their tops.
-                g.DrawLine(leg, lxs * s, 13f * s, lxs * s, h - 1f * s);
+                g.DrawLine(leg, lx * s, 13f * s, lx * s, h - 1f * s);
             }
             // This thin dark stroke near the left end is drawn before the body, so the body
             // overlaps its upper part.

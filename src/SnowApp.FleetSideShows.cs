@@ -192,45 +192,45 @@ internal partial class SnowApp {
                 Blast(muzzleX, muzzleY, 24);
             }
         }
-        for (int bf = heavies.Count - 1; bf >= 0; bf--) {
-            HeavyShell bg = heavies[bf];
-            bg.X += bg.Vx * dt;
-            bg.Y += bg.Vy * dt;
-            bg.Life -= dt;
+        for (int i = heavies.Count - 1; i >= 0; i--) {
+            HeavyShell shell = heavies[i];
+            shell.X += shell.Vx * dt;
+            shell.Y += shell.Vy * dt;
+            shell.Life -= dt;
             if (rnd.NextDouble() < dt * 40f) {
-                AddSpark(bg.X, bg.Y, -bg.Vx * 0.08f, -bg.Vy * 0.08f, 0.35f, IntPtr.Zero);
+                AddSpark(shell.X, shell.Y, -shell.Vx * 0.08f, -shell.Vy * 0.08f, 0.35f, IntPtr.Zero);
             }
-            bool bi = false;
-            // bi limits each shell to one hit: a fighter in the owner's Aggro is checked first,
+            bool hit = false;
+            // The hit flag limits each shell to one hit: a fighter in the owner's Aggro is checked first,
             // and then the ship loop is skipped.
-            for (int k = fighters.Count - 1; k >= 0 && !bi; k--) {
-                if (bg.Owner.Aggro.Contains(fighters[k]) && Math.Abs(fighters[k].X - bg.X) < 18f * S && Math.Abs(fighters[k].Y - bg.Y) < 14f * S) {
+            for (int k = fighters.Count - 1; k >= 0 && !hit; k--) {
+                if (shell.Owner.Aggro.Contains(fighters[k]) && Math.Abs(fighters[k].X - shell.X) < 18f * S && Math.Abs(fighters[k].Y - shell.Y) < 14f * S) {
                     Blast(fighters[k].X, fighters[k].Y, 60);
                     fighters.RemoveAt(k);
-                    bi = true;
+                    hit = true;
                 }
             }
-            for (int k = 0; k < ships.Count && !bi; k++) {
+            for (int k = 0; k < ships.Count && !hit; k++) {
                 Capital target = ships[k];
                 // Ship targets use the same rule as aiming: V 21, or listed in the owner's Aggro,
                 // and State 0.
-                if ((target.V == 21 || bg.Owner.Aggro.Contains(target)) && target.State == 0) {
+                if ((target.V == 21 || shell.Owner.Aggro.Contains(target)) && target.State == 0) {
                     float w = shipSpr[target.V, 0].Width * target.Scale;
                     float h = shipSpr[target.V, 0].Height * target.Scale;
-                    if (Math.Abs(target.X - bg.X) < w / 2f && Math.Abs(target.Y - bg.Y) < h * 0.42f) {
-                        Blast(bg.X, bg.Y, 70);
+                    if (Math.Abs(target.X - shell.X) < w / 2f && Math.Abs(target.Y - shell.Y) < h * 0.42f) {
+                        Blast(shell.X, shell.Y, 70);
                         // A ship is destroyed on its third hit. The first two only raise Hits.
                         target.Hits++;
                         if (target.Hits >= 3) {
                             DestroyShip(target);
                         }
-                        bi = true;
+                        hit = true;
                     }
                 }
             }
             // Removal happens at the current index, which is safe because this loop runs backward.
-            if (bi || bg.Life <= 0f) {
-                heavies.RemoveAt(bf);
+            if (hit || shell.Life <= 0f) {
+                heavies.RemoveAt(i);
             }
         }
     }
@@ -558,7 +558,7 @@ internal partial class SnowApp {
             if (o.Kind == 1) {
                 g.TranslateTransform(o.X, o.Y);
                 g.RotateTransform(o.Rot);
-                g.DrawImage(donutSpr, -donutSpr.Width / 2f, -donutSpr.Height / 2f, (float)donutSpr.Width, (float)donutSpr.Height);
+                g.DrawImage(donutSpr, -donutSpr.Width / 2f, -donutSpr.Height / 2f, donutSpr.Width, donutSpr.Height);
                 g.ResetTransform();
             } else if (o.Kind == 0) {
                 // Twelve 22-degree arcs start 30 degrees apart, leaving 8-degree gaps. Each is

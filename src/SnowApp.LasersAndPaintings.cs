@@ -137,7 +137,7 @@ partial class SnowApp
 
     // ---- Die weiteren Exponate der Galerie -----------------------------
 
-    System.Drawing.Bitmap MakeMona()
+    Bitmap MakeMona()
     {
         // Size is computed directly here at 58 by 80 times S, which is the same layout Canvas
         // produces for the later builders.
@@ -224,7 +224,7 @@ partial class SnowApp
     }
 
     // Van Gogh: Sternennacht mit Zypresse.
-    System.Drawing.Bitmap MakeGogh()
+    Bitmap MakeGogh()
     {
         float s = S;
         int w = (int)(84 * s), h = (int)(62 * s);
@@ -311,7 +311,7 @@ partial class SnowApp
     }
 
     // ---- Leinwand und Rahmen -------------------------------------------
-    System.Drawing.Bitmap Canvas(int w, int h, Color top, Color bot, out Graphics g, out RectangleF art)
+    Bitmap Canvas(int w, int h, Color top, Color bot, out Graphics g, out RectangleF art)
     {
         // Sizes are passed in unscaled units and multiplied by S here. The art rectangle is inset
         // 6 * S on every side.
@@ -339,7 +339,7 @@ partial class SnowApp
         g.Dispose();
     }
 
-    System.Drawing.Bitmap MakeErmine()
+    Bitmap MakeErmine()
     {
         float s = S; Graphics g; RectangleF art;
         // Canvas leaves g clipped to art, so figure shapes that overrun the art rectangle are
@@ -364,7 +364,7 @@ partial class SnowApp
         return b;
     }
 
-    System.Drawing.Bitmap MakeVitruv()
+    Bitmap MakeVitruv()
     {
         float s = S; Graphics g; RectangleF art;
         Bitmap b = Canvas(58, 80, Color.FromArgb(226, 208, 165), Color.FromArgb(198, 174, 124), out g, out art);
@@ -386,7 +386,7 @@ partial class SnowApp
         return b;
     }
 
-    System.Drawing.Bitmap MakeSunflowers()
+    Bitmap MakeSunflowers()
     {
         float s = S; Graphics g; RectangleF art;
         // The ground band starts at y = 60 and is 20 units tall, but the clip cuts it off at the
@@ -422,7 +422,7 @@ partial class SnowApp
         return b;
     }
 
-    System.Drawing.Bitmap MakeSelfPortrait()
+    Bitmap MakeSelfPortrait()
     {
         float s = S; Graphics g; RectangleF art;
         Bitmap b = Canvas(58, 80, Color.FromArgb(110, 150, 165), Color.FromArgb(70, 105, 125), out g, out art);
@@ -457,8 +457,8 @@ partial class SnowApp
         int a = rnd.Next(3);           // 0..2
         int b = 3 + rnd.Next(3);       // 3..5 Van Gogh
         // A coin flip decides which group flies in from the left.
-        bool aIsA = rnd.Next(2) == 0;
-        int left = aIsA ? a : b, right = aIsA ? b : a;
+        bool aOnLeft = rnd.Next(2) == 0;
+        int left = aOnLeft ? a : b, right = aOnLeft ? b : a;
         duelA = new DuelPainting(); duelB = new DuelPainting();
         duelA.B = paintingPool[left]; duelB.B = paintingPool[right];
         duelA.Gogh = left >= 3; duelB.Gogh = right >= 3;
