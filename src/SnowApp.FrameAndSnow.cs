@@ -400,10 +400,10 @@ partial class SnowApp {
                 float by = CapTopAt(w, gg, sx) + 1.5f * S;
                 float sc = pop * (w.Taskbar ? 0.85f : 1f);
                 DrawSnowman(g, sx, by, sc, s.Hat);
-                float knd = S * sc;
+                float k = S * sc;
                 // The hit box is 32×38 units standing on the base point, sized with the current
                 // pop scale.
-                targets.Add(new HitTarget { B = new RectangleF(sx - 16 * knd, by - 38 * knd, 32 * knd, 38 * knd), Order = ++drawOrder, Auto = s, Cx = sx, BaseY = by, K = knd, Hat = s.Hat });
+                targets.Add(new HitTarget { B = new RectangleF(sx - 16 * k, by - 38 * k, 32 * k, 38 * k), Order = ++drawOrder, Auto = s, Cx = sx, BaseY = by, K = k, Hat = s.Hat });
             }
         }
     }
@@ -463,13 +463,13 @@ partial class SnowApp {
     void DrawSnowman(Graphics g, float cx, float baseY, float sc, bool hat) {
         // Scales below 0.05 are skipped, which covers the first moments of the pop. The head
         // overlaps the body by 2.5 units, and arms are drawn first so the body covers their roots.
-        float knd = S * sc;
-        if (knd <= 0.05f) return;
-        float R1 = 9f * knd, R2 = 6.5f * knd;
-        float cyB = baseY - R1, cyH = cyB - R1 - R2 + 2.5f * knd;
+        float k = S * sc;
+        if (k <= 0.05f) return;
+        float R1 = 9f * k, R2 = 6.5f * k;
+        float cyB = baseY - R1, cyH = cyB - R1 - R2 + 2.5f * k;
         DrawArms(g, cx, cyB, R1);
-        FillBall(g, cx, cyB, R1, knd);
-        FillBall(g, cx, cyH, R2, knd);
+        FillBall(g, cx, cyB, R1, k);
+        FillBall(g, cx, cyH, R2, k);
         DrawButtons(g, cx, cyB, R1);
         DrawFace(g, cx, cyH, R2, hat);
     }

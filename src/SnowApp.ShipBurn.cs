@@ -12,8 +12,8 @@ partial class SnowApp
 {
     void DrawBurn(Graphics g, Capital c, float x, float y, float w, double t)
     {
-        using (GraphicsPath og = new GraphicsPath())
-        using (GraphicsPath kr = new GraphicsPath())
+        using (GraphicsPath outer = new GraphicsPath())
+        using (GraphicsPath core = new GraphicsPath())
         {
             float ft = (float)t;
             for (int i = 0; i < 9; i++)
@@ -25,14 +25,14 @@ partial class SnowApp
                 // The Min factor lets flames grow with BurnT: at BurnT 0 they have 0.3 of full
                 // height, and they reach full height once BurnT is about 0.47.
                 float hh = (24f + 12f * (float)Math.Sin(ft * 9f + ph)) * S * c.Scale * Math.Min(1f, c.BurnT * 1.5f + 0.3f);
-                float wbr = 22f * S * c.Scale;
+                float tongueW = 22f * S * c.Scale;
                 float sy = y + 6f * S * c.Scale;
                 float fl = (float)(Math.Sin(ft * 4f + ph) * 6f * S);
-                AddTongue(og, sx, sy, wbr, hh, fl);
-                AddTongue(kr, sx, sy, wbr * 0.55f, hh * 0.62f, fl * 0.7f);
+                AddTongue(outer, sx, sy, tongueW, hh, fl);
+                AddTongue(core, sx, sy, tongueW * 0.55f, hh * 0.62f, fl * 0.7f);
             }
-            using (SolidBrush b = new SolidBrush(Color.FromArgb(215, 240, 70, 20))) g.FillPath(b, og);
-            using (SolidBrush b = new SolidBrush(Color.FromArgb(235, 255, 190, 60))) g.FillPath(b, kr);
+            using (SolidBrush b = new SolidBrush(Color.FromArgb(215, 240, 70, 20))) g.FillPath(b, outer);
+            using (SolidBrush b = new SolidBrush(Color.FromArgb(235, 255, 190, 60))) g.FillPath(b, core);
         }
     }
 }

@@ -349,7 +349,7 @@ internal partial class SnowApp {
             if (sh.State == 1) {           // parked: only shown while its window is visible
                 int wi = -1;
                 for (int k = 0; k < wins.Count; k++)
-                    if ((IntPtr)wins[k].H == sh.H) { wi = k; break; }
+                    if (wins[k].H == sh.H) { wi = k; break; }
                 if (wi >= 0 && !CapVisibleAt(wi, sh.X, sh.Y + shuttleSpr.Height / 2f - 1))
                     continue;
             }
@@ -583,11 +583,11 @@ internal partial class SnowApp {
         Color c = NeonColors[pal];
         // Brightness pulses between 0.44 and 1.0, and the brief spike of the fast sine above 0.985
         // drops it to 0.2 for a flicker.
-        float draw = 0.72f + 0.28f * (float)Math.Sin(t * 3 + w.S.P2);
-        if (Math.Sin(t * 37 + w.S.P3) > 0.985) draw = 0.2f;      // flicker
+        float bright = 0.72f + 0.28f * (float)Math.Sin(t * 3 + w.S.P2);
+        if (Math.Sin(t * 37 + w.S.P3) > 0.985) bright = 0.2f;      // flicker
         // A translucent pen 7*S wide forms the glow, and a thin bright core is drawn over it.
-        using (Pen glow = new Pen(Color.FromArgb((int)(85 * draw), c), 7 * S))
-        using (Pen core = new Pen(Color.FromArgb((int)(245 * draw), c), 1.6f * S)) {
+        using (Pen glow = new Pen(Color.FromArgb((int)(85 * bright), c), 7 * S))
+        using (Pen core = new Pen(Color.FromArgb((int)(245 * bright), c), 1.6f * S)) {
             g.DrawRectangle(glow, r.X, r.Y, r.Width, r.Height);
             g.DrawRectangle(core, r.X, r.Y, r.Width, r.Height);
         }
@@ -605,11 +605,11 @@ internal partial class SnowApp {
             SignLight L = lights[i];
             // The halo pulses between 0.45 and 1.0 brightness and sometimes drops to 0.08; it
             // extends 6*S beyond the sign on every side.
-            float draw = 0.45f + 0.55f * (float)Math.Abs(Math.Sin(t * 2.2 + L.P));
-            if (Math.Sin(t * 23 + L.P * 7) > 0.97) draw = 0.08f;
+            float bright = 0.45f + 0.55f * (float)Math.Abs(Math.Sin(t * 2.2 + L.P));
+            if (Math.Sin(t * 23 + L.P * 7) > 0.97) bright = 0.08f;
             RectangleF halo = new RectangleF(f.Screen.Left + L.R.X - 6 * S, y + L.R.Y - 6 * S,
                                              L.R.Width + 12 * S, L.R.Height + 12 * S);
-            starBrushNeon.Color = Color.FromArgb((int)(62 * draw), L.C);
+            starBrushNeon.Color = Color.FromArgb((int)(62 * bright), L.C);
             g.FillRectangle(starBrushNeon, halo);
         }
     }

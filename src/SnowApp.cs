@@ -35,10 +35,10 @@ internal partial class SnowApp
         updateItem.Click += delegate { UpdateLaden(); };
         menu.Items.Add(updateItem);
 
-        ToolStripMenuItem maniHead = new ToolStripMenuItem("Theme-Zentrale öffnen …");
-        maniHead.Font = new Font(maniHead.Font, FontStyle.Bold);
-        maniHead.Click += delegate { ShowThemes(); };
-        menu.Items.Add(maniHead);
+        ToolStripMenuItem themesItem = new ToolStripMenuItem("Theme-Zentrale öffnen …");
+        themesItem.Font = new Font(themesItem.Font, FontStyle.Bold);
+        themesItem.Click += delegate { ShowThemes(); };
+        menu.Items.Add(themesItem);
         menu.Items.Add(new ToolStripSeparator());
 
         // The label is replaced by `UpdateMenuChecks` with the active theme's name, so this text
@@ -670,37 +670,37 @@ internal partial class SnowApp
             GraphicsState st = g.Save();
             g.TranslateTransform(d.X, d.Y);
             g.RotateTransform(d.Rot);  // grad
-            float uu = d.K;
+            float k = d.K;
             switch (d.Kind)
             {
                 case 0: // orange Karottennase
                     using (SolidBrush br = new SolidBrush(Color.FromArgb(a, 245, 130, 30)))
-                        g.FillPolygon(br, new PointF[] { new PointF(-1.5f * uu, -1.0f * uu), new PointF(5.0f * uu, 0f), new PointF(-1.5f * uu, 1.0f * uu) });
+                        g.FillPolygon(br, new PointF[] { new PointF(-1.5f * k, -1.0f * k), new PointF(5.0f * k, 0f), new PointF(-1.5f * k, 1.0f * k) });
                     break;
                 case 1: // Auge/Knopf
                     using (SolidBrush br = new SolidBrush(Color.FromArgb(a, 35, 35, 45)))
-                        g.FillEllipse(br, -1f * uu, -1f * uu, 2f * uu, 2f * uu);
+                        g.FillEllipse(br, -1f * k, -1f * k, 2f * k, 2f * k);
                     break;
                 case 2: // Zylinder + Krempe
                     using (SolidBrush br = new SolidBrush(Color.FromArgb(a, 35, 35, 45)))
                     {
-                        g.FillRectangle(br, -7f * uu, 2f * uu, 14f * uu, 1.6f * uu);
-                        g.FillRectangle(br, -4.3f * uu, -4.2f * uu, 8.6f * uu, 6.2f * uu);
+                        g.FillRectangle(br, -7f * k, 2f * k, 14f * k, 1.6f * k);
+                        g.FillRectangle(br, -4.3f * k, -4.2f * k, 8.6f * k, 6.2f * k);
                     }
                     using (SolidBrush br = new SolidBrush(Color.FromArgb(a, 200, 40, 50)))
-                        g.FillRectangle(br, -4.3f * uu, 0.2f * uu, 8.6f * uu, 1.4f * uu);
+                        g.FillRectangle(br, -4.3f * k, 0.2f * k, 8.6f * k, 1.4f * k);
                     break;
                 case 3: // Schal
                     using (SolidBrush br = new SolidBrush(Color.FromArgb(a, 210, 40, 50)))
-                        g.FillRectangle(br, -3.5f * uu, -1.1f * uu, 7f * uu, 2.2f * uu);
+                        g.FillRectangle(br, -3.5f * k, -1.1f * k, 7f * k, 2.2f * k);
                     break;
                 default: // Ast-Arm (Stiel + Zweig, braun)
                     // The arm stroke scales like the other parts and never gets thinner than 1 px.
-                    using (Pen pen = new Pen(Color.FromArgb(a, 110, 72, 40), Math.Max(1f, 1.4f * uu * 9f / 6.5f)))
+                    using (Pen pen = new Pen(Color.FromArgb(a, 110, 72, 40), Math.Max(1f, 1.4f * k * 9f / 6.5f)))
                     {
                         pen.StartCap = LineCap.Round; pen.EndCap = LineCap.Round;
-                        g.DrawLine(pen, -6f * uu, 0f, 6f * uu, 0f);
-                        g.DrawLine(pen, 2f * uu, 0f, 4f * uu, -2.5f * uu);
+                        g.DrawLine(pen, -6f * k, 0f, 6f * k, 0f);
+                        g.DrawLine(pen, 2f * k, 0f, 4f * k, -2.5f * k);
                     }
                     break;
             }
