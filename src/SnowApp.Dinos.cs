@@ -93,14 +93,14 @@ internal partial class SnowApp
             }
             float scl = d.Scale, legPx = DinoLegLen * S;
             Bitmap sp = dinoSpr[d.Kind];
-            // dw and dvh are the same body box, legs included, that DrawDinosOn registers as the
+            // dw and dh are the same body box, legs included, that DrawDinosOn registers as the
             // hit target.
-            float dw = sp.Width * scl, dvh = (sp.Height + legPx) * scl;
+            float dw = sp.Width * scl, dh = (sp.Height + legPx) * scl;
             // Kopf-Hit und Nähe zum Cursor (Layout wie in DrawDinosOn)
             float hx = r.Left + d.Dx - mx;
             // The head zone is 45% of the body width to each side, and vertically spans from the
             // dino's top to 4*S below the window edge.
-            bool headHit = !building && !anyCursorHit && Math.Abs(hx) < dw * 0.45f && my < r.Top + 4 * S && my > r.Top - dvh;
+            bool headHit = !building && !anyCursorHit && Math.Abs(hx) < dw * 0.45f && my < r.Top + 4 * S && my > r.Top - dh;
             // The near zone is wider: 100*S to either side and within 80*S of a point 25*S above
             // the edge.
             bool near = !building && !anyCursorHit && Math.Abs(hx) < 100 * S && Math.Abs(r.Top - 25 * S - my) < 80 * S;
@@ -140,7 +140,7 @@ internal partial class SnowApp
                         d.HeartT = 0.28f;
                         Heart hv = new Heart();
                         hv.X = d.X + (float)(rnd.NextDouble() - 0.5) * dw * 0.5f;
-                        hv.Y = d.Y - dvh * 0.85f;
+                        hv.Y = d.Y - dh * 0.85f;
                         hv.Life = 1.3f;
                         hv.Phase = (float)(rnd.NextDouble() * 6);
                         if (hearts.Count < 120) hearts.Add(hv);
@@ -188,7 +188,7 @@ internal partial class SnowApp
                             {
                                 Heart hv = new Heart();
                                 hv.X = d.X + (nh - 1) * 8 * S;
-                                hv.Y = d.Y - dvh * 0.9f;
+                                hv.Y = d.Y - dh * 0.9f;
                                 hv.Life = 1.3f; hv.Phase = nh;
                                 // These three hearts skip the 120-heart limit used for petting.
                                 hearts.Add(hv);
@@ -357,8 +357,8 @@ internal partial class SnowApp
                 // Schlafend: Lid in Beinfarbe und dunkler Bogen
                 using (SolidBrush lb = new SolidBrush(DinoLegColor[d.Kind]))
                     g.FillEllipse(lb, eyX - eyR * 1.05f, eyY - eyR * 1.05f, eyR * 2.1f, eyR * 2.1f);
-                using (Pen sp0 = new Pen(Color.FromArgb(30, 30, 30), Math.Max(1, 0.9f * S)))
-                    g.DrawArc(sp0, eyX - eyR * 0.8f, eyY - eyR * 0.6f, eyR * 1.6f, eyR * 1.2f, 20, 140);
+                using (Pen lid = new Pen(Color.FromArgb(30, 30, 30), Math.Max(1, 0.9f * S)))
+                    g.DrawArc(lid, eyX - eyR * 0.8f, eyY - eyR * 0.6f, eyR * 1.6f, eyR * 1.2f, 20, 140);
             }
             else if (night)
             {
@@ -410,10 +410,10 @@ internal partial class SnowApp
                 }
             }
             HitTarget ht = new HitTarget();
-            float dw = sp.Width * s, dvh = (sp.Height + legPx) * s;
-            // The hit box matches the dw/dvh box UpdateDinos uses for the cursor, including the
+            float dw = sp.Width * s, dh = (sp.Height + legPx) * s;
+            // The hit box matches the dw/dh box UpdateDinos uses for the cursor, including the
             // jump offset.
-            ht.B = new RectangleF(d.X - dw / 2f, d.Y + d.JumpY - dvh, dw, dvh);
+            ht.B = new RectangleF(d.X - dw / 2f, d.Y + d.JumpY - dh, dw, dh);
             // Order grows with each registered target, recording draw order.
             ht.Order = ++drawOrder;
             ht.DinoT = d;

@@ -150,8 +150,8 @@ void DrawHaulers(Graphics g,double t){
         if(w==null) continue;
         // hw centres the sprite on Dx and top lifts its bottom 4*S above the bar.
         float wr=7f*S, hw=haulerSpr.Width/2f, top=-haulerSpr.Height-4f*S;
-        g.TranslateTransform(w.R.Left-virt.X+h.Dx,(float)(w.R.Top-virt.Y));
-        g.ScaleTransform((float)h.Dir,1f);
+        g.TranslateTransform(w.R.Left-virt.X+h.Dx,w.R.Top-virt.Y);
+        g.ScaleTransform(h.Dir,1f);
         // head bobs above the trailer
         float hx=-hw+70f*S+(float)Math.Sin(t*1.6+h.Phase*0.02)*7f*S;
         float hy=top+11f*S+(float)Math.Sin(t*3.1)*3f*S;
@@ -171,7 +171,7 @@ void DrawHaulers(Graphics g,double t){
             g.DrawLine(leg,-hw+56f*S,top+34f*S,-hw+56f*S,top+42f*S);
         }
         // The trailer is painted after the tail, body, neck and legs so its cage overlays them.
-        g.DrawImage(haulerSpr,-hw,top,(float)haulerSpr.Width,(float)haulerSpr.Height);
+        g.DrawImage(haulerSpr,-hw,top,haulerSpr.Width,haulerSpr.Height);
         using(SolidBrush sb=new SolidBrush(skin)){
             g.FillEllipse(sb,hx-14f*S,hy-7f*S,28f*S,19f*S);
             g.FillEllipse(sb,hx+7f*S,hy+1f*S,19f*S,11f*S);
@@ -206,9 +206,9 @@ void DrawJeeps(Graphics g){
         Win w=FindWin(j.H);
         if(w==null||j.Away>0f) continue;
         float wr=6.5f*S;
-        g.TranslateTransform(w.R.Left-virt.X+j.Dx,(float)(w.R.Top-virt.Y));
-        g.ScaleTransform((float)j.Dir,1f);
-        g.DrawImage(jeepSpr,-jeepSpr.Width/2f,-jeepSpr.Height-2f*S,(float)jeepSpr.Width,(float)jeepSpr.Height);
+        g.TranslateTransform(w.R.Left-virt.X+j.Dx,w.R.Top-virt.Y);
+        g.ScaleTransform(j.Dir,1f);
+        g.DrawImage(jeepSpr,-jeepSpr.Width/2f,-jeepSpr.Height-2f*S,jeepSpr.Width,jeepSpr.Height);
         foreach(float x in new float[]{-17f*S,19f*S}){
             using(SolidBrush tyre=new SolidBrush(Color.FromArgb(26,26,28))) g.FillEllipse(tyre,x-wr,-2f*wr,wr*2f,wr*2f);
             using(SolidBrush rim=new SolidBrush(Color.FromArgb(175,178,182))) g.FillEllipse(rim,x-wr*0.5f,-wr*1.5f,wr,wr);
