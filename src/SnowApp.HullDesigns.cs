@@ -1,5 +1,3 @@
-// Desktop-Themes.cs
-
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -19,8 +17,7 @@ internal partial class SnowApp
   private void DrawGenHull(Graphics g, int v, float u, float cy, Color light, Color dark, Pen edge, Random r)
   {
     // This test runs before everything else, so 47 and the values equal to LinerDesign or
-    // FireDesign are the only ones of 22 or more that reach the switch. Cases 5143 and 5142 are
-    // therefore reached only when v equals one of those two constants.
+    // FireDesign are the only ones of 22 or more that reach the switch.
     if (v >= 22 && v != 47 && v != LinerDesign && v != FireDesign)
     {
       DrawGeneratedHull(g, v, u, cy, edge);
@@ -328,7 +325,7 @@ internal partial class SnowApp
         }
         break;
       }
-      case 5143:
+      case FireDesign:
         // The dark block at the left is drawn first, and the main body starting at x = 44 overlaps
         // it by 6 units.
         HullRect(g, 8f * u, cy - 24f * u, 42f * u, 48f * u, 6f * u, Color.FromArgb(60, 42, 38), Color.FromArgb(22, 14, 14), edge);
@@ -341,7 +338,7 @@ internal partial class SnowApp
         HullRect(g, 276f * u, cy - 6f * u, 21f * u, 12f * u, 2f * u, Color.FromArgb(150, 155, 165), Color.FromArgb(55, 58, 68), edge);
         Glow(g, 294f * u, cy, 3.5f * u);
         return;
-      case 5142:
+      case LinerDesign:
         // The translucent ellipse under the hull is filled first so everything after it draws on
         // top.
         using (SolidBrush rails = new SolidBrush(Color.FromArgb(115, 60, 190, 255))) g.FillEllipse(rails, 22f * u, cy + 27f * u, 256f * u, 12f * u);

@@ -14,7 +14,7 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
 
-internal partial class SnowApp { // geld/physics
+internal partial class SnowApp {
     /// <summary>
     /// Finds the highest surface that the item crossed this frame. For each capped, non-maximized
     /// window covering the item's X, the surface is the window top minus the pile height in the
@@ -63,13 +63,13 @@ internal partial class SnowApp { // geld/physics
         it.LRot = it.Kind == 2 ? (float)((rnd.NextDouble() - 0.5) * 60) : (float)((rnd.NextDouble() - 0.5) * 16);
         it.LFlip = rnd.NextDouble() < 0.5 ? -1f : 1f;
         // The entry exists, because PileHeights created it for this window during the loop above.
-        float[] harr = pileH[targetWin.H];
+        float[] heights = pileH[targetWin.H];
         float add = it.Thick;
         // The centre bucket grows by the item's Thick and each neighbour by 45% of it, all capped
         // at 34*S. With Thick 3, the centre gains 3 and the neighbours 1.35 each.
-        harr[bucket] = Math.Min(34f * S, harr[bucket] + add);
-        if (bucket > 0) harr[bucket - 1] = Math.Min(34f * S, harr[bucket - 1] + add * 0.45f);
-        if (bucket < harr.Length - 1) harr[bucket + 1] = Math.Min(34f * S, harr[bucket + 1] + add * 0.45f);
+        heights[bucket] = Math.Min(34f * S, heights[bucket] + add);
+        if (bucket > 0) heights[bucket - 1] = Math.Min(34f * S, heights[bucket - 1] + add * 0.45f);
+        if (bucket < heights.Length - 1) heights[bucket + 1] = Math.Min(34f * S, heights[bucket + 1] + add * 0.45f);
         landed.Add(it);
         // Items are appended in landing order, so index 0 is the oldest; it is removed for good
         // once more than 700 items have landed.
@@ -303,7 +303,7 @@ internal partial class SnowApp { // geld/physics
     /// the cursor, up to level 5, or places a new non-resting pile that UpdatePiles then drops.
     /// </summary>
     bool PileBuildHook(int msg, Point pt) {
-        if (msg == 513) { // Links-Klick
+        if (msg == Native.WM_LBUTTONDOWN) { // Links-Klick
             var p = PileAt(pt);
             if (p != null) {
                 // gleicher Haufen: eine Stufe größer
@@ -314,12 +314,12 @@ internal partial class SnowApp { // geld/physics
                 np.X = pt.X - virt.X; np.Y = pt.Y - virt.Y; np.Seed = rnd.Next();
                 piles.Add(np);
             }
-            // Marks the following 514 message to be swallowed as well, so the click pairs up.
+            // Marks the following WM_LBUTTONUP to be swallowed as well, so the click pairs up.
             swallowUp = true;
             return true;
         }
-        // A 514 is consumed only while swallowUp is set by a preceding 513.
-        if (msg == 514 && swallowUp) { swallowUp = false; return true; }
+        // A WM_LBUTTONUP is consumed only while swallowUp is set by a preceding WM_LBUTTONDOWN.
+        if (msg == Native.WM_LBUTTONUP && swallowUp) { swallowUp = false; return true; }
         if (msg == 516) { // Rechts-Klick: Haufen weg
             var p = PileAt(pt);
             if (p != null) {
