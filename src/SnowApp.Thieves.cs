@@ -68,7 +68,7 @@ internal partial class SnowApp {
                 // modes 1, 2 and 0), so the whole sprite is off screen before it goes.
                 float despawn = (th.Mode == 1 ? 160 : th.Mode == 2 ? 60 : 40) * S;
                 if (th.X < th.ScrL - despawn || th.X > th.ScrR + despawn
-                    || th.Y > surfH() + 60f * S) { return false; }
+                    || th.Y > surf.H + 60f * S) { return false; }
                 break;
             }
             case 5: {
@@ -138,11 +138,6 @@ internal partial class SnowApp {
         }
         return true;
     }
-
-    /// <summary>
-    /// Gives the surface height used as the lower bound for removing a fallen thief.
-    /// </summary>
-    private float surfH() { return surf.H; }
 
     /// <summary>
     /// Moves a running thief one frame, in one of three modes: falling under gravity of 1400*S,
@@ -476,8 +471,8 @@ internal partial class SnowApp {
     }
 
     /// <summary>
-    /// Draws the motorbike mirrored by Dir like the car. fy and fright are the x and y of the
-    /// rider's head, and the legs, arm, mask and visor are placed from them.
+    /// Draws the motorbike mirrored by Dir like the car. headX and headY place the rider's head,
+    /// and the legs, arm, mask and visor are placed from them.
     /// </summary>
     private void DrawMotorbike(Graphics g, Thief th, bool moving) {
         float s = S;
@@ -508,8 +503,8 @@ internal partial class SnowApp {
         // From 0.15 s to 0.7 s of a stop the rider leans back and down to grab, moving the head
         // from (-2, -32) to (-10, -20) times S.
         bool shot = th.State == 6 && th.T > 0.15f && th.T < 0.7f;
-        float fy = shot ? -10f * s : -2f * s;
-        float fright = shot ? -20f * s : -32f * s;
+        float headX = shot ? -10f * s : -2f * s;
+        float headY = shot ? -20f * s : -32f * s;
         if (th.Carry) {
             DrawMiniSack(g, -9f * s, -26f * s, (6f + th.SackLevel * 0.8f) * s);
         }
@@ -522,19 +517,19 @@ internal partial class SnowApp {
             // The legs take three poses: spread for the arrest, one leg reaching down while
             // grabbing, and stretched forward while riding.
             if (th.State == 3) {
-                g.DrawLine(fi, fy, fright + 9f * s, fy - 2f * s, fright - 2f * s);
-                g.DrawLine(fi, fy, fright + 9f * s, fy + 4f * s, fright - 2f * s);
+                g.DrawLine(fi, headX, headY + 9f * s, headX - 2f * s, headY - 2f * s);
+                g.DrawLine(fi, headX, headY + 9f * s, headX + 4f * s, headY - 2f * s);
             } else if (shot) {
-                g.DrawLine(fi, fy, fright + 6f * s, -16f * s, -6f * s);
+                g.DrawLine(fi, headX, headY + 6f * s, -16f * s, -6f * s);
             } else {
-                g.DrawLine(fi, fy + 1f * s, fright + 9f * s, 10f * s, -17f * s);
+                g.DrawLine(fi, headX + 1f * s, headY + 9f * s, 10f * s, -17f * s);
             }
         }
         using (GraphicsPath arm = new GraphicsPath()) {
             arm.AddPolygon(new[] {
                 new PointF(-6f * s, -14f * s), new PointF(-1f * s, -14f * s),
-                new PointF(fy + 4f * s, fright + 5f * s),
-                new PointF(fy - 3f * s, fright + 5f * s) });
+                new PointF(headX + 4f * s, headY + 5f * s),
+                new PointF(headX - 3f * s, headY + 5f * s) });
             using (SolidBrush w = new SolidBrush(
                        Color.FromArgb(240, 240, 240))) {
                 g.FillPath(w, arm);
@@ -544,7 +539,7 @@ internal partial class SnowApp {
                 // The clip keeps the stripes inside the arm polygon. They start at the head height
                 // and stop at -13*S, and ResetClip restores full drawing afterwards.
                 g.SetClip(arm);
-                for (float cy = fright; cy < -13f * s; cy += 3.2f * s) {
+                for (float cy = headY; cy < -13f * s; cy += 3.2f * s) {
                     g.DrawLine(stripe, -20f * s, cy, 10f * s, cy);
                 }
                 g.ResetClip();
@@ -552,12 +547,12 @@ internal partial class SnowApp {
         }
         using (SolidBrush mask = new SolidBrush(
                    Color.FromArgb(20, 20, 25))) {
-            g.FillEllipse(mask, fy - 4.8f * s, fright - 5f * s,
+            g.FillEllipse(mask, headX - 4.8f * s, headY - 5f * s,
                 9.6f * s, 9.6f * s);
         }
         using (SolidBrush visor = new SolidBrush(
                    Color.FromArgb(90, 110, 140))) {
-            g.FillPie(visor, fy - 2f * s, fright - 3f * s,
+            g.FillPie(visor, headX - 2f * s, headY - 3f * s,
                 7f * s, 6f * s, -60f, 120f);
         }
         g.ResetTransform();
