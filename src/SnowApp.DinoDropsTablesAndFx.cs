@@ -18,7 +18,7 @@ using System.Collections.Generic;
 
 internal partial class SnowApp
 {
-    // ---------------- Schneefall auf Fenstern ----------------
+    // ---------------- Abgeworfene Dinos und Eier ----------------
 
     // Sieger-Spielzeug rollt über die Obergrenzen und plumpst dort herunter
     private void UpdateDinoDrops(float dt)
@@ -148,7 +148,7 @@ internal partial class SnowApp
         }
     }
 
-    // ---------------- Winter in Farbe ----------------
+    // ---------------- Tabellen je Stärke und Art ----------------
     // (Konstanten vorgezogen, damit der statische Konstruktor sie schon kennt)
     static readonly int[] FlakeCounts = { 70, 160, 330 };
     /// <summary>
@@ -201,7 +201,7 @@ internal partial class SnowApp
     static readonly Color[] HeadColors = { Color.FromArgb(120, 190, 95), Color.FromArgb(235, 165, 85), Color.FromArgb(120, 200, 215) }; // Löwe, Tiger, Panda
     static readonly int[] RegularKinds = { 0, 1, 2, 3, 5, 7, 8, 9 };
 
-    // ---------------- Fenster-Wetterflächen ----------------
+    // ---------------- Fenster-Effekte: Warteschlange und Teilchen ----------------
     class PendingFx { public IntPtr H; public double At; public int Kind; }
     class FxP
     {
@@ -214,7 +214,7 @@ internal partial class SnowApp
         public Color C; public Bitmap Spr;
     }
 
-    // ---------------- Fenster-Wetterflächen ----------------
+    // ---------------- Fenster-Effekte ----------------
     // Kurz nachdem die Richtung feststeht, wird eine Wetterfläche auf ein Fenster gelegt
     abstract class Fx
     {

@@ -16,7 +16,7 @@ using System.Windows.Forms;
 
 partial class SnowApp
 {
-    // ---- Zielwahl und Koerpergroessen der Geschuetzmaeuler -------------
+    // ---- Zielwahl und Treffer der Laser -------------------------------
     void FireAt(float x, float y, int side, float range, object src)
     {
         // Starting at range means anything at or beyond range is never chosen; fighters and ships
