@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 
 internal partial class SnowApp

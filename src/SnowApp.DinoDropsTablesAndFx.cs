@@ -8,8 +8,6 @@
  * its bitmaps in Dispose.
  */
 using System;
-using System.Threading;
-using System.Security.Principal;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;

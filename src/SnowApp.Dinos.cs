@@ -8,7 +8,6 @@
  * nearby dinos, and UpdatePteros keeps the flyer count up and moves them along a wavy path.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;

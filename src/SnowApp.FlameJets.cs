@@ -7,7 +7,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using Microsoft.Win32;
 
 // Motorflammen ziehen sich langgestreckt nach hinten
 partial class SnowApp

@@ -10,7 +10,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Windows.Forms;
 
 internal partial class SnowApp {
     // Kuh-Bild: Pixelkunst.

@@ -11,10 +11,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.Windows.Forms;
-using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 
 partial class SnowApp
 {

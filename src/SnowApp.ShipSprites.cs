@@ -5,7 +5,6 @@
  * first use, walks the shuffled bag and reshuffles with a new seed when the bag runs out, saving
  * the position after every pick.
  */
-using System;
 
 partial class SnowApp
 {

@@ -9,7 +9,6 @@
  * underneath.
  */
 using System;
-using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Drawing2D;

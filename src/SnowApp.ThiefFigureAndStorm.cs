@@ -9,11 +9,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Security.Principal;
 using System.Windows.Forms;
 
 partial class SnowApp

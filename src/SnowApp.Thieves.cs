@@ -8,7 +8,6 @@
  * cops, falling and puffs lists, and drawing is split per window layer through ThiefLayer.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 

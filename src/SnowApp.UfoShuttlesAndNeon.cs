@@ -13,8 +13,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 
 internal partial class SnowApp {
     /// <summary>

@@ -11,8 +11,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Windows.Forms;
 
 // --- Wiederverwendbare visuelle Effekte ------------------------------------
 partial class SnowApp
