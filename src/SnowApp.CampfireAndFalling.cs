@@ -459,8 +459,8 @@ internal partial class SnowApp
                 // frame jumps straight to the target.
                 f.Vy += (f.BaseV * (0.65f + 0.35f * Math.Abs((float)Math.Cos(f.Phase))) - f.Vy) * Math.Min(1f, dt * 1.8f);
                 f.Vx *= (float)Math.Pow(0.3, dt);
-                float burst = (float)Math.Cos(f.Phase) * f.Sway;   // wehende Blätter
-                f.X += (f.Vx + burst) * dt; f.Y += f.Vy * dt;
+                float sway = (float)Math.Cos(f.Phase) * f.Sway;   // wehende Blätter
+                f.X += (f.Vx + sway) * dt; f.Y += f.Vy * dt;
                 // Rotation is set directly rather than accumulated: it swings ±35° for notes and
                 // ±55° for leaves and petals.
                 f.Rot = (float)Math.Sin(f.Phase) * (f.Kind == 0 ? 35f : 55f) + f.Vx * 0.05f;
