@@ -93,7 +93,7 @@ partial class SnowApp {
             using (var teeth = new SolidBrush(Color.White))
                 for (int i = 0; i < 4; i++)
                     g.FillPolygon(teeth, new[] { new PointF((60 + i * 3) * sc, 13 * sc),
-                        new PointF((62.5f + i * 3) * sc, 13f * sc), new PointF((61 + i * 3) * sc, 16 * sc) });
+                        new PointF((62.5f + i * 3) * sc, 13 * sc), new PointF((61 + i * 3) * sc, 16 * sc) });
             // Drawn after the head so the eye stays on top.
             Eye(g, 58, 7, 2.6f);
         }

@@ -201,8 +201,8 @@ internal partial class SnowApp {
                 AddSpark(shell.X, shell.Y, -shell.Vx * 0.08f, -shell.Vy * 0.08f, 0.35f, IntPtr.Zero);
             }
             bool hit = false;
-            // The hit flag limits each shell to one hit: a fighter in the owner's Aggro is checked first,
-            // and then the ship loop is skipped.
+            // The hit flag limits each shell to one hit: a fighter in the owner's Aggro is checked
+            // first, and then the ship loop is skipped.
             for (int k = fighters.Count - 1; k >= 0 && !hit; k--) {
                 if (shell.Owner.Aggro.Contains(fighters[k]) && Math.Abs(fighters[k].X - shell.X) < 18f * S && Math.Abs(fighters[k].Y - shell.Y) < 14f * S) {
                     Blast(fighters[k].X, fighters[k].Y, 60);

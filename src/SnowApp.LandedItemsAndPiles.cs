@@ -431,7 +431,7 @@ internal partial class SnowApp {
                 using (var shade = new SolidBrush(Color.FromArgb(110, 70, 25))) {
                     SizeF s = g.MeasureString("€", f);
                     // A shadow copy is drawn 0.8k down-right, then the gold sign on top.
-                    g.DrawString("€", f, shade, cx - s.Width / 2 + 0.8f * k, cy - 13f * k - s.Height / 2 + 0.8f * k);
+                    g.DrawString("€", f, shade, cx - s.Width / 2 + 0.8f * k, cy - 13 * k - s.Height / 2 + 0.8f * k);
                     g.DrawString("€", f, gold, cx - s.Width / 2, cy - 13 * k - s.Height / 2);
                 }
             }
